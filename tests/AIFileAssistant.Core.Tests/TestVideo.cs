@@ -33,7 +33,7 @@ internal static class TestVideo
     }
 }
 
-/// <summary>同步收集进度，免得 Progress&lt;T&gt; 的回调晚于任务结束。</summary>
+/// <summary>线程安全地收集进度；WaitFor 等经同步上下文投递、晚于任务结束才到的回调。</summary>
 internal sealed class ProgressLog<T> : IProgress<T>
 {
     public List<T> Items { get; } = new();
@@ -45,4 +45,12 @@ internal sealed class ProgressLog<T> : IProgress<T>
             Items.Add(value);
         }
     }
+
+    public bool WaitFor(Func<List<T>, bool> done) => SpinWait.SpinUntil(() =>
+    {
+        lock (Items)
+        {
+            return done(Items);
+        }
+    }, 5000);
 }

@@ -16,10 +16,10 @@ public class VideoConvertServiceTests : IDisposable
     {
         var clip = TestVideo.Make(_dir);
         var output = VideoConvertService.DefaultOutputPath(clip, Path.Combine(_dir, "out"), target);
-        var ratios = new List<double>();
+        var ratios = new ProgressLog<double>();
 
         var result = await new VideoConvertService().ConvertAsync(
-            clip, output, new VideoConvertOptions(target, 0.5, 1, 10, 160, 128), ratios.Add);
+            clip, output, new VideoConvertOptions(target, 0.5, 1, 10, 160, 128), ratios.Report);
 
         Assert.True(result.Success, result.Error);
         Assert.Equal(new FileInfo(output).Length, result.OutputBytes);
@@ -28,7 +28,7 @@ public class VideoConvertServiceTests : IDisposable
         Assert.Contains(container, log);
         Assert.Contains(stream, log);
         Assert.Contains("Duration: 00:00:01.0", log);
-        Assert.True(ratios.Max() > 0.9);
+        Assert.True(ratios.WaitFor(r => r.Count > 0 && r.Max() > 0.9));
         Assert.EndsWith(" (2)." + target.ToString().ToLowerInvariant(),
             VideoConvertService.DefaultOutputPath(clip, Path.Combine(_dir, "out"), target));
     }

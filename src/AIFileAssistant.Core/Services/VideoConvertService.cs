@@ -9,6 +9,7 @@ public sealed class VideoConvertService
     public static string DefaultOutputPath(string input, string outputDir, VideoConvertTarget target) =>
         FfmpegProcess.FreePath(outputDir, Path.GetFileNameWithoutExtension(input), "." + target.ToString().ToLowerInvariant());
 
+    /// <summary>progress 经调用方的同步上下文回调（界面线程上可直接更新控件）。</summary>
     public async Task<VideoConvertResult> ConvertAsync(
         string input, string output, VideoConvertOptions options, Action<double>? progress = null)
     {
@@ -35,8 +36,9 @@ public sealed class VideoConvertService
         });
         args.Add(output);
 
+        IProgress<double>? report = progress is null ? null : new Progress<double>(progress);
         var (error, bytes) = await FfmpegProcess.ConvertAsync(
-            input, output, args, Math.Max(0, options.StartSeconds), options.DurationSeconds, progress);
+            input, output, args, Math.Max(0, options.StartSeconds), options.DurationSeconds, r => report?.Report(r));
         return new VideoConvertResult(error is null, bytes, error);
     }
 }
