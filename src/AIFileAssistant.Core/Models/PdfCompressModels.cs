@@ -1,9 +1,4 @@
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.Windows;
-using Color = System.Windows.Media.Color;
-
-namespace AIFileAssistant.App.Services;
+namespace AIFileAssistant.Core.Models;
 
 public record PdfCompressOptions(int Dpi = 120, int JpegQuality = 70, int MaxLongEdge = 1800);
 
