@@ -1,0 +1,166 @@
+using AIFileAssistant.Core.Models;
+using AIFileAssistant.Core.Services;
+using PDFtoImage;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using SkiaSharp;
+
+#pragma warning disable CA1416 // PDFtoImage 支持测试运行的平台
+
+namespace AIFileAssistant.Core.Tests;
+
+public class PdfToolkitServiceTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("pdf-").FullName;
+    private readonly PdfToolkitService _service = new();
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    [Fact]
+    public void MergesIntoNewFolder()
+    {
+        var output = Out("nested/merged.pdf");
+
+        var result = _service.Merge([MakePdf("a.pdf", 100, 200), MakePdf("b.pdf", 300, 300, 300)], output);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal(5, result.PageCount);
+        Assert.Equal(5, PdfToolkitService.Inspect(output, null).PageCount);
+    }
+
+    [Fact]
+    public void SplitsEachRangePartIntoAFile()
+    {
+        var results = _service.Split(MakePdf("doc.pdf", 100, 200, 300, 400, 500), "1-2, 4，3-END", Out("parts"));
+
+        Assert.Equal([2, 1, 3], results.Select(r => r.PageCount));
+        Assert.Equal([100.0, 200], Widths(Out("parts/doc_1-2.pdf")));
+        Assert.Equal([400.0], Widths(Out("parts/doc_4.pdf")));
+        Assert.Equal([300.0, 400, 500], Widths(Out("parts/doc_3-5.pdf")));
+    }
+
+    [Fact]
+    public void OrganizesOrderRotationDuplicatesAndDrops()
+    {
+        var source = MakePdf("doc.pdf", 100, 200, 300);
+        var output = Out("organized.pdf");
+
+        var result = _service.Organize(source, [new(3, 90), new(1, 0), new(1, 270)], output);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal([300.0, 100, 100], Widths(output));
+        using var document = PdfReader.Open(output, PdfDocumentOpenMode.Import);
+        Assert.Equal([90, 0, 270], document.Pages.Cast<PdfPage>().Select(p => p.Rotate));
+        Assert.Contains("不存在", _service.Organize(source, [new(4, 0)], output).Error);
+        Assert.False(_service.Organize(source, [], output).Success);
+    }
+
+    [Fact]
+    public void DrawsWatermarkOnEveryPage()
+    {
+        var output = Out("marked.pdf");
+
+        var result = _service.ApplyWatermark(MakePdf("doc.pdf", 400, 400), Png(200, 100, SKColors.Red), PdfWatermarkLayout.Single, 0.5, output);
+
+        Assert.True(result.Success, result.Error);
+        foreach (var page in Render(output))
+        {
+            Assert.Equal(SKColors.Red, page.GetPixel(200, 200));
+            Assert.Equal(SKColors.White, page.GetPixel(200, 100));
+        }
+    }
+
+    [Fact]
+    public void SetsAndRemovesPassword()
+    {
+        var locked = Out("locked.pdf");
+        var unlocked = Out("unlocked.pdf");
+
+        Assert.True(_service.SetPassword(MakePdf("doc.pdf", 100, 200), "user", "owner", locked).Success);
+
+        Assert.Contains("需要输入密码", Assert.Throws<InvalidOperationException>(() => PdfToolkitService.Inspect(locked, null)).Message);
+        Assert.Equal(2, PdfToolkitService.Inspect(locked, "user").PageCount);
+        Assert.Contains("密码不正确", _service.RemovePassword(locked, "wrong", unlocked).Error);
+        Assert.False(File.Exists(unlocked));
+        Assert.True(_service.RemovePassword(locked, "user", unlocked).Success);
+        Assert.Equal(2, PdfToolkitService.Inspect(unlocked, null).PageCount);
+    }
+
+    [Fact]
+    public void PutsImagesOnA4Pages()
+    {
+        var png = Out("red.png");
+        var webp = Out("blue.webp");
+        File.WriteAllBytes(png, Png(300, 200, SKColors.Red));
+        File.WriteAllBytes(webp, Encode(300, 200, SKColors.Blue, SKEncodedImageFormat.Webp));
+        var output = Out("images.pdf");
+
+        var result = _service.ImageToPdf([png, webp], output, PdfPagePreset.A4Portrait, 24);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal([595.0, 595], Widths(output).Select(w => Math.Round(w)));
+        var pages = Render(output);
+        Assert.Equal(SKColors.Red, pages[0].GetPixel(297, 421));
+        Assert.Equal(SKColors.Blue, pages[1].GetPixel(297, 421));
+        Assert.Equal(SKColors.White, pages[1].GetPixel(10, 421));
+    }
+
+    [Theory]
+    [InlineData("0-2")]
+    [InlineData("3-1")]
+    [InlineData("2-4")]
+    [InlineData("1,x")]
+    [InlineData(" , ")]
+    public void BadRangeFailsWithMessage(string range)
+    {
+        var result = Assert.Single(_service.Split(MakePdf("doc.pdf", 100, 200, 300), range, _dir));
+
+        Assert.False(result.Success);
+        Assert.Contains("页码范围无效", result.Error);
+    }
+
+    [Fact]
+    public void UnreadableFileFailsWithMessage()
+    {
+        var bad = Out("bad.pdf");
+        File.WriteAllText(bad, "not a pdf");
+
+        Assert.Contains("无法读取", Assert.Throws<InvalidOperationException>(() => PdfToolkitService.Inspect(bad, null)).Message);
+        Assert.Contains("无法读取", _service.Merge([bad], Out("m.pdf")).Error);
+    }
+
+    private string Out(string name) => Path.Combine(_dir, name);
+
+    private string MakePdf(string name, params double[] widths)
+    {
+        using var document = new PdfDocument();
+        foreach (var width in widths)
+        {
+            var page = document.AddPage();
+            page.Width = XUnit.FromPoint(width);
+            page.Height = XUnit.FromPoint(400);
+        }
+        document.Save(Out(name));
+        return Out(name);
+    }
+
+    private static double[] Widths(string path)
+    {
+        using var document = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        return document.Pages.Cast<PdfPage>().Select(p => p.MediaBox.Width).ToArray();
+    }
+
+    private static List<SKBitmap> Render(string path) =>
+        Conversion.ToImages(File.ReadAllBytes(path), options: new RenderOptions(Dpi: 72)).ToList();
+
+    private static byte[] Png(int width, int height, SKColor color) => Encode(width, height, color, SKEncodedImageFormat.Png);
+
+    private static byte[] Encode(int width, int height, SKColor color, SKEncodedImageFormat format)
+    {
+        using var bitmap = new SKBitmap(width, height);
+        bitmap.Erase(color);
+        return bitmap.Encode(format, 100).ToArray();
+    }
+
+}
