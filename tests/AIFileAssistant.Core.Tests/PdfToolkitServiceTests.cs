@@ -106,6 +106,35 @@ public class PdfToolkitServiceTests : IDisposable
         Assert.Equal(SKColors.White, pages[1].GetPixel(10, 421));
     }
 
+    [Fact]
+    public async Task CompressesLargeImagePageKeepingPageSizes()
+    {
+        var source = MakePdf("doc.pdf", 400, 300);
+        using (var document = PdfReader.Open(source, PdfDocumentOpenMode.Modify))
+        using (var graphics = XGraphics.FromPdfPage(document.Pages[0]))
+        using (var noise = new SKBitmap(1000, 1000))
+        {
+            var random = new Random(1);
+            noise.Pixels = Enumerable.Range(0, 1000 * 1000).Select(_ => new SKColor((uint)random.Next() | 0xFF000000)).ToArray();
+            graphics.DrawImage(XImage.FromStream(noise.Encode(SKEncodedImageFormat.Png, 100).AsStream()), 0, 0, 400, 400);
+            document.Save(source);
+        }
+        var output = Out("small.pdf");
+        var progress = new Collect();
+
+        var result = await PdfCompressService.CompressAsync(source, output, new PdfCompressOptions(96, 50, 300), progress);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal(2, result.Pages);
+        Assert.True(result.OutputBytes < result.InputBytes / 4, $"{result.InputBytes} -> {result.OutputBytes}");
+        Assert.Equal([400.0, 300], Widths(output));
+        using var compressed = PdfReader.Open(output, PdfDocumentOpenMode.Import);
+        var xobjects = compressed.Pages[0].Resources.Elements.GetDictionary("/XObject")!;
+        var image = (PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)xobjects.Elements.Values.First()!).Value;
+        Assert.Equal(300, image.Elements.GetInteger("/Width"));
+        Assert.Equal([(1, 2), (2, 2)], progress.Seen);
+    }
+
     [Theory]
     [InlineData("0-2")]
     [InlineData("3-1")]
@@ -121,13 +150,14 @@ public class PdfToolkitServiceTests : IDisposable
     }
 
     [Fact]
-    public void UnreadableFileFailsWithMessage()
+    public async Task UnreadableFileFailsWithMessage()
     {
         var bad = Out("bad.pdf");
         File.WriteAllText(bad, "not a pdf");
 
         Assert.Contains("无法读取", Assert.Throws<InvalidOperationException>(() => PdfToolkitService.Inspect(bad, null)).Message);
         Assert.Contains("无法读取", _service.Merge([bad], Out("m.pdf")).Error);
+        Assert.Contains("无法读取", (await PdfCompressService.CompressAsync(bad, Out("c.pdf"), new())).Error);
     }
 
     private string Out(string name) => Path.Combine(_dir, name);
@@ -163,4 +193,10 @@ public class PdfToolkitServiceTests : IDisposable
         return bitmap.Encode(format, 100).ToArray();
     }
 
+    private sealed class Collect : IProgress<(int Done, int Total)>
+    {
+        public List<(int, int)> Seen { get; } = new();
+
+        public void Report((int Done, int Total) value) => Seen.Add(value);
+    }
 }
