@@ -1,0 +1,154 @@
+using System.Numerics;
+using AIFileAssistant.Core.DocumentScan;
+using AIFileAssistant.Core.Services;
+using SkiaSharp;
+
+namespace AIFileAssistant.Core.Tests;
+
+public class DocumentScanBatchServiceTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("scan-").FullName;
+    private readonly DocumentScanBatchService _service = new();
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    [Fact]
+    public void RotatedSkewedSheetComesOutUprightWithItsProportions()
+    {
+        // 300×420 的白纸，上边透视收窄到 270，再转 20°，放在深色桌面上；纸的左上角有一块黑色标记。
+        static SKPoint Map(float x, float y)
+        {
+            var p = new Vector2((x - 150) * (0.9f + 0.1f * y / 420), y - 210);
+            var r = Vector2.Transform(p, Matrix3x2.CreateRotation(20 * MathF.PI / 180));
+            return new SKPoint(400 + r.X, 350 + r.Y);
+        }
+        var input = Save("photo.jpg", 800, 700, canvas =>
+        {
+            canvas.Clear(new SKColor(40, 45, 50));
+            Fill(canvas, SKColors.WhiteSmoke, Map(0, 0), Map(300, 0), Map(300, 420), Map(0, 420));
+            Fill(canvas, SKColors.Black, Map(30, 30), Map(90, 30), Map(90, 90), Map(30, 90));
+        });
+        var outDir = Path.Combine(_dir, "out", "nested");
+        var reports = new List<(string, double)>();
+
+        var result = Assert.Single(_service.RunBatch([input], outDir, DocumentFilterMode.GrayscaleEnhance, new Callback<(string, double)>(reports.Add)));
+
+        Assert.True(result.Success);
+        Assert.True(result.Detected);
+        Assert.Equal([(input, 1.0)], reports);
+        Assert.Equal(new FileInfo(result.OutputPath!).Length, result.OutputBytes);
+        using var output = SKBitmap.Decode(result.OutputPath);
+        Assert.InRange(output.Width, 292, 308);
+        Assert.InRange(output.Height, 410, 430);
+        Assert.True(output.GetPixel(60 * output.Width / 300, 60 * output.Height / 420).Red < 60);
+        foreach (var (x, y) in new[] { (8, 8), (output.Width - 9, 8), (8, output.Height - 9), (output.Width - 9, output.Height - 9), (240, 360) })
+        {
+            Assert.True(output.GetPixel(x, y).Red > 200, $"({x},{y}) 应为纸面");
+        }
+    }
+
+    [Fact]
+    public void PlainImageIsOnlyEnhancedAndBrokenFileFails()
+    {
+        var plain = Save("plain.png", 400, 300, canvas =>
+        {
+            using var paint = new SKPaint
+            {
+                Shader = SKShader.CreateLinearGradient(new SKPoint(0, 0), new SKPoint(400, 0),
+                    [SKColors.Black, SKColors.White], SKShaderTileMode.Clamp)
+            };
+            canvas.DrawRect(0, 0, 400, 300, paint);
+        });
+        var broken = Path.Combine(_dir, "broken.jpg");
+        File.WriteAllText(broken, "not an image");
+
+        var results = _service.RunBatch([plain, broken], _dir, DocumentFilterMode.MonoThreshold);
+
+        Assert.True(results[0].Success);
+        Assert.False(results[0].Detected);
+        using (var output = SKBitmap.Decode(results[0].OutputPath))
+        {
+            Assert.Equal((400, 300), (output.Width, output.Height));
+        }
+        Assert.False(results[1].Success);
+        Assert.False(string.IsNullOrEmpty(results[1].Error));
+        Assert.NotEqual("已取消", results[1].Error);
+        Assert.True(DocumentScanBatchService.IsSupported("a.WEBP"));
+        Assert.False(DocumentScanBatchService.IsSupported("a.tiff"));
+    }
+
+    [Fact]
+    public void FilterModesEnhanceBinarizeAndDenoise()
+    {
+        // 浅色纸上三条 3 像素粗的深色笔画，外加一个孤立噪点 (50,75)。
+        var image = new RgbaImage(120, 120);
+        for (int y = 0; y < 120; y++)
+        {
+            for (int x = 0; x < 120; x++)
+            {
+                bool ink = (x == 50 && y == 75) || (x is >= 10 and < 110 && y % 30 < 3 && y >= 30);
+                byte[] rgba = ink ? [60, 60, 60, 255] : [180, 190, 200, 255];
+                rgba.CopyTo(image.Pixels, (y * 120 + x) * 4);
+            }
+        }
+        byte At(RgbaImage img, int x, int y) => img.Pixels[(y * 120 + x) * 4];
+
+        Assert.Equal(image.Pixels, DocumentEnhancer.Apply(image, DocumentFilterMode.None).Pixels);
+
+        var gray = DocumentEnhancer.Apply(image, DocumentFilterMode.GrayscaleEnhance);
+        Assert.All(gray.Pixels.Chunk(4), p => Assert.True(p[0] == p[1] && p[1] == p[2]));
+        Assert.Equal((0, 255), (At(gray, 60, 31), At(gray, 60, 45)));
+
+        var mono = DocumentEnhancer.Apply(image, DocumentFilterMode.MonoThreshold);
+        Assert.All(mono.Pixels, v => Assert.True(v is 0 or 255));
+        Assert.Equal((0, 255, 0), (At(mono, 60, 31), At(mono, 60, 45), At(mono, 50, 75)));
+
+        var clean = DocumentEnhancer.Apply(image, DocumentFilterMode.MonoThresholdDenoise);
+        Assert.Equal((0, 255, 255), (At(clean, 60, 31), At(clean, 60, 45), At(clean, 50, 75)));
+    }
+
+    [Fact]
+    public void CancellationLeavesUndoneInputsMarkedCancelled()
+    {
+        var first = Save("page0.png", 600, 500, canvas => canvas.Clear(SKColors.Gray));
+        var inputs = Enumerable.Range(0, 12).Select(i => Path.Combine(_dir, $"page{i}.png")).ToList();
+        inputs.Skip(1).ToList().ForEach(path => File.Copy(first, path));
+        var outDir = Path.Combine(_dir, "out");
+        using var cts = new CancellationTokenSource();
+
+        var results = _service.RunBatch(inputs, outDir, DocumentFilterMode.None, new Callback<(string, double)>(_ => cts.Cancel()), cts.Token);
+
+        Assert.Contains(results, r => r.Success);
+        var cancelled = results.Where(r => r.Error == "已取消").ToList();
+        Assert.NotEmpty(cancelled);
+        Assert.All(cancelled, r => Assert.Null(r.OutputPath));
+        Assert.Equal(results.Count(r => r.Success), Directory.GetFiles(outDir).Length);
+    }
+
+    private string Save(string name, int width, int height, Action<SKCanvas> draw)
+    {
+        using var bitmap = new SKBitmap(width, height);
+        using (var canvas = new SKCanvas(bitmap)) draw(canvas);
+        var path = Path.Combine(_dir, name);
+        using var data = bitmap.Encode(name.EndsWith(".jpg") ? SKEncodedImageFormat.Jpeg : SKEncodedImageFormat.Png, 90);
+        File.WriteAllBytes(path, data.ToArray());
+        return path;
+    }
+
+    private static void Fill(SKCanvas canvas, SKColor color, params SKPoint[] corners)
+    {
+        using var builder = new SKPathBuilder();
+        builder.AddPoly(corners);
+        using var path = builder.Detach();
+        using var paint = new SKPaint { Color = color, IsAntialias = true };
+        canvas.DrawPath(path, paint);
+    }
+
+    private sealed class Callback<T>(Action<T> action) : IProgress<T>
+    {
+        public void Report(T value)
+        {
+            lock (this) action(value);
+        }
+    }
+}
