@@ -5,12 +5,9 @@ using SkiaSharp;
 
 namespace AIFileAssistant.Core.Tests;
 
-public class DocumentScanBatchServiceTests : IDisposable
+public class DocumentScanBatchServiceTests : TempDirectoryTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("scan-").FullName;
     private readonly DocumentScanBatchService _service = new();
-
-    public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
     public void RotatedSkewedSheetComesOutUprightWithItsProportions()
@@ -28,10 +25,10 @@ public class DocumentScanBatchServiceTests : IDisposable
             Fill(canvas, SKColors.WhiteSmoke, Map(0, 0), Map(300, 0), Map(300, 420), Map(0, 420));
             Fill(canvas, SKColors.Black, Map(30, 30), Map(90, 30), Map(90, 90), Map(30, 90));
         });
-        var outDir = Path.Combine(_dir, "out", "nested");
+        var outDir = Path.Combine(Dir, "out", "nested");
         var reports = new List<(string, double)>();
 
-        var result = Assert.Single(_service.RunBatch([input], outDir, DocumentFilterMode.GrayscaleEnhance, new Callback<(string, double)>(reports.Add)));
+        var result = Assert.Single(_service.RunBatch([input], outDir, DocumentFilterMode.GrayscaleEnhance, new SyncProgress<(string, double)>(reports.Add)));
 
         Assert.True(result.Success);
         Assert.True(result.Detected);
@@ -59,10 +56,10 @@ public class DocumentScanBatchServiceTests : IDisposable
             };
             canvas.DrawRect(0, 0, 400, 300, paint);
         });
-        var broken = Path.Combine(_dir, "broken.jpg");
+        var broken = Path.Combine(Dir, "broken.jpg");
         File.WriteAllText(broken, "not an image");
 
-        var results = _service.RunBatch([plain, broken], _dir, DocumentFilterMode.MonoThreshold);
+        var results = _service.RunBatch([plain, broken], Dir, DocumentFilterMode.MonoThreshold);
 
         Assert.True(results[0].Success);
         Assert.False(results[0].Detected);
@@ -111,12 +108,12 @@ public class DocumentScanBatchServiceTests : IDisposable
     public void CancellationLeavesUndoneInputsMarkedCancelled()
     {
         var first = Save("page0.png", 600, 500, canvas => canvas.Clear(SKColors.Gray));
-        var inputs = Enumerable.Range(0, 12).Select(i => Path.Combine(_dir, $"page{i}.png")).ToList();
+        var inputs = Enumerable.Range(0, 12).Select(i => Path.Combine(Dir, $"page{i}.png")).ToList();
         inputs.Skip(1).ToList().ForEach(path => File.Copy(first, path));
-        var outDir = Path.Combine(_dir, "out");
+        var outDir = Path.Combine(Dir, "out");
         using var cts = new CancellationTokenSource();
 
-        var results = _service.RunBatch(inputs, outDir, DocumentFilterMode.None, new Callback<(string, double)>(_ => cts.Cancel()), cts.Token);
+        var results = _service.RunBatch(inputs, outDir, DocumentFilterMode.None, new SyncProgress<(string, double)>(_ => cts.Cancel()), cts.Token);
 
         Assert.Contains(results, r => r.Success);
         var cancelled = results.Where(r => r.Error == "已取消").ToList();
@@ -129,7 +126,7 @@ public class DocumentScanBatchServiceTests : IDisposable
     {
         using var bitmap = new SKBitmap(width, height);
         using (var canvas = new SKCanvas(bitmap)) draw(canvas);
-        var path = Path.Combine(_dir, name);
+        var path = Path.Combine(Dir, name);
         using var data = bitmap.Encode(name.EndsWith(".jpg") ? SKEncodedImageFormat.Jpeg : SKEncodedImageFormat.Png, 90);
         File.WriteAllBytes(path, data.ToArray());
         return path;
@@ -142,13 +139,5 @@ public class DocumentScanBatchServiceTests : IDisposable
         using var path = builder.Detach();
         using var paint = new SKPaint { Color = color, IsAntialias = true };
         canvas.DrawPath(path, paint);
-    }
-
-    private sealed class Callback<T>(Action<T> action) : IProgress<T>
-    {
-        public void Report(T value)
-        {
-            lock (this) action(value);
-        }
     }
 }

@@ -1,6 +1,6 @@
 namespace AIFileAssistant.Core.Tests;
 
-/// <summary>Points an environment variable (TMPDIR, XDG_DATA_HOME) at a fresh folder, then restores it and deletes the folder.</summary>
+/// <summary>把环境变量（TMPDIR、XDG_DATA_HOME）指向一个新目录，结束时恢复原值并删除目录。</summary>
 internal sealed class EnvironmentFolder : IDisposable
 {
     private readonly string _variable;
@@ -31,7 +31,7 @@ internal sealed class EnvironmentFolder : IDisposable
     }
 }
 
-/// <summary>Tests that change process-wide environment variables run alone, after the parallel ones.</summary>
+/// <summary>改动进程级环境变量的测试单独运行，不与其他测试并行。</summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class EnvironmentCollection
 {

@@ -37,7 +37,7 @@ public class ImagePipelineServiceTests : ImageTestBase
                      (ImageTargetFormat.Webp, SKEncodedImageFormat.Webp), (ImageTargetFormat.Bmp, SKEncodedImageFormat.Bmp)
                  })
         {
-            var progress = new Reports();
+            var progress = new ProgressLog<int>();
             var results = await _service.ConvertAsync([source, broken], format, 90, Out(), progress);
 
             Assert.True(results[0].Success, results[0].Error);
@@ -48,7 +48,7 @@ public class ImagePipelineServiceTests : ImageTestBase
             }
             Assert.False(results[1].Success);
             Assert.Contains("无法读取图片", results[1].Error);
-            Assert.Equal([1, 2], progress.Values);
+            Assert.Equal([1, 2], progress.Items);
             if (format == ImageTargetFormat.Bmp)
             {
                 Assert.Equal(SKColors.Red, Pixel(results[0].OutputPath, 5, 2));

@@ -3,14 +3,8 @@ using SkiaSharp;
 namespace AIFileAssistant.Core.Tests;
 
 /// <summary>图片类测试的公共部分：临时目录，以及在里面画图、读像素。</summary>
-public abstract class ImageTestBase : IDisposable
+public abstract class ImageTestBase : TempDirectoryTest
 {
-    protected string Dir { get; } = Directory.CreateTempSubdirectory("images-").FullName;
-
-    public void Dispose() => Directory.Delete(Dir, true);
-
-    protected string Out(string name = "out") => Path.Combine(Dir, name);
-
     protected string Draw(string name, int width, int height, Action<SKCanvas> paint,
         SKEncodedImageFormat format = SKEncodedImageFormat.Png, int quality = 100)
     {
@@ -47,12 +41,5 @@ public abstract class ImageTestBase : IDisposable
     {
         using var bitmap = SKBitmap.Decode(path);
         return bitmap.GetPixel(x, y);
-    }
-
-    protected sealed class Reports : IProgress<int>
-    {
-        public List<int> Values { get; } = [];
-
-        public void Report(int value) => Values.Add(value);
     }
 }

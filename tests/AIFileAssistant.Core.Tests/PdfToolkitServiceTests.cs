@@ -10,12 +10,9 @@ using SkiaSharp;
 
 namespace AIFileAssistant.Core.Tests;
 
-public class PdfToolkitServiceTests : IDisposable
+public class PdfToolkitServiceTests : TempDirectoryTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("pdf-").FullName;
     private readonly PdfToolkitService _service = new();
-
-    public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
     public void MergesIntoNewFolder()
@@ -120,7 +117,7 @@ public class PdfToolkitServiceTests : IDisposable
             document.Save(source);
         }
         var output = Out("small.pdf");
-        var progress = new Collect();
+        var progress = new ProgressLog<(int Done, int Total)>();
 
         var result = await PdfCompressService.CompressAsync(source, output, new PdfCompressOptions(96, 50, 300), progress);
 
@@ -132,7 +129,7 @@ public class PdfToolkitServiceTests : IDisposable
         var xobjects = compressed.Pages[0].Resources.Elements.GetDictionary("/XObject")!;
         var image = (PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)xobjects.Elements.Values.First()!).Value;
         Assert.Equal(300, image.Elements.GetInteger("/Width"));
-        Assert.Equal([(1, 2), (2, 2)], progress.Seen);
+        Assert.Equal([(1, 2), (2, 2)], progress.Items);
     }
 
     [Theory]
@@ -143,7 +140,7 @@ public class PdfToolkitServiceTests : IDisposable
     [InlineData(" , ")]
     public void BadRangeFailsWithMessage(string range)
     {
-        var result = Assert.Single(_service.Split(MakePdf("doc.pdf", 100, 200, 300), range, _dir));
+        var result = Assert.Single(_service.Split(MakePdf("doc.pdf", 100, 200, 300), range, Dir));
 
         Assert.False(result.Success);
         Assert.Contains("页码范围无效", result.Error);
@@ -159,8 +156,6 @@ public class PdfToolkitServiceTests : IDisposable
         Assert.Contains("无法读取", _service.Merge([bad], Out("m.pdf")).Error);
         Assert.Contains("无法读取", (await PdfCompressService.CompressAsync(bad, Out("c.pdf"), new())).Error);
     }
-
-    private string Out(string name) => Path.Combine(_dir, name);
 
     private string MakePdf(string name, params double[] widths)
     {
@@ -191,12 +186,5 @@ public class PdfToolkitServiceTests : IDisposable
         using var bitmap = new SKBitmap(width, height);
         bitmap.Erase(color);
         return bitmap.Encode(format, 100).ToArray();
-    }
-
-    private sealed class Collect : IProgress<(int Done, int Total)>
-    {
-        public List<(int, int)> Seen { get; } = new();
-
-        public void Report((int Done, int Total) value) => Seen.Add(value);
     }
 }

@@ -2,16 +2,12 @@ using AIFileAssistant.Core.Services;
 
 namespace AIFileAssistant.Core.Tests;
 
-public class ProcessingHistoryStoreTests : IDisposable
+public class ProcessingHistoryStoreTests : TempDirectoryTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("history-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     [Fact]
     public void KeepsNewestFirstUpTo200AndClears()
     {
-        var path = Path.Combine(_dir, "history.json");
+        var path = Path.Combine(Dir, "history.json");
         var store = new ProcessingHistoryStore(path);
         for (var i = 0; i < 205; i++)
         {
@@ -33,7 +29,7 @@ public class ProcessingHistoryStoreTests : IDisposable
     [Fact]
     public void UnreadableFileLoadsAsEmpty()
     {
-        var path = Path.Combine(_dir, "history.json");
+        var path = Path.Combine(Dir, "history.json");
         File.WriteAllText(path, "{ not json");
 
         Assert.Empty(new ProcessingHistoryStore(path).Load());

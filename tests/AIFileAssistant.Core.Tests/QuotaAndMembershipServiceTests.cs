@@ -4,13 +4,10 @@ using AIFileAssistant.Core.Services;
 
 namespace AIFileAssistant.Core.Tests;
 
-public class QuotaAndMembershipServiceTests : IDisposable
+public class QuotaAndMembershipServiceTests : TempDirectoryTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("quota-").FullName;
-    private string QuotaFile => Path.Combine(_dir, "quota.json");
+    private string QuotaFile => Path.Combine(Dir, "quota.json");
     private static ToolDefinition Rename => ToolDefinition.FindById("batch-rename")!;
-
-    public void Dispose() => Directory.Delete(_dir, true);
 
     private static void UseOnce(QuotaAndMembershipService service)
     {

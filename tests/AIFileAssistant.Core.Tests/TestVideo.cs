@@ -32,25 +32,3 @@ internal static class TestVideo
         return (process.ExitCode, log);
     }
 }
-
-/// <summary>线程安全地收集进度；WaitFor 等经同步上下文投递、晚于任务结束才到的回调。</summary>
-internal sealed class ProgressLog<T> : IProgress<T>
-{
-    public List<T> Items { get; } = new();
-
-    public void Report(T value)
-    {
-        lock (Items)
-        {
-            Items.Add(value);
-        }
-    }
-
-    public bool WaitFor(Func<List<T>, bool> done) => SpinWait.SpinUntil(() =>
-    {
-        lock (Items)
-        {
-            return done(Items);
-        }
-    }, 5000);
-}

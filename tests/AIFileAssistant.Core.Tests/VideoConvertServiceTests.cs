@@ -3,19 +3,15 @@ using AIFileAssistant.Core.Services;
 
 namespace AIFileAssistant.Core.Tests;
 
-public class VideoConvertServiceTests : IDisposable
+public class VideoConvertServiceTests : TempDirectoryTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("convert-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     [Theory]
     [InlineData(VideoConvertTarget.Gif, "Input #0, gif", "Video: gif")]
     [InlineData(VideoConvertTarget.Mp3, "Input #0, mp3", "Audio: mp3")]
     public async Task ConvertsIntoTheTargetContainer(VideoConvertTarget target, string container, string stream)
     {
-        var clip = TestVideo.Make(_dir);
-        var output = VideoConvertService.DefaultOutputPath(clip, Path.Combine(_dir, "out"), target);
+        var clip = TestVideo.Make(Dir);
+        var output = VideoConvertService.DefaultOutputPath(clip, Path.Combine(Dir, "out"), target);
         var ratios = new ProgressLog<double>();
 
         var result = await new VideoConvertService().ConvertAsync(
@@ -30,15 +26,15 @@ public class VideoConvertServiceTests : IDisposable
         Assert.Contains("Duration: 00:00:01.0", log);
         Assert.True(ratios.WaitFor(r => r.Count > 0 && r.Max() > 0.9));
         Assert.EndsWith(" (2)." + target.ToString().ToLowerInvariant(),
-            VideoConvertService.DefaultOutputPath(clip, Path.Combine(_dir, "out"), target));
+            VideoConvertService.DefaultOutputPath(clip, Path.Combine(Dir, "out"), target));
     }
 
     [Fact]
     public async Task MissingInputFailsWithMessage()
     {
-        var output = Path.Combine(_dir, "none.mp3");
+        var output = Path.Combine(Dir, "none.mp3");
         var result = await new VideoConvertService().ConvertAsync(
-            Path.Combine(_dir, "none.mp4"), output, new VideoConvertOptions(VideoConvertTarget.Mp3, 0, 0, 12, 480, 192));
+            Path.Combine(Dir, "none.mp4"), output, new VideoConvertOptions(VideoConvertTarget.Mp3, 0, 0, 12, 480, 192));
 
         Assert.False(result.Success);
         Assert.False(string.IsNullOrEmpty(result.Error));

@@ -3,18 +3,14 @@ using AIFileAssistant.Core.Services;
 
 namespace AIFileAssistant.Core.Tests;
 
-public class VideoSlimmingServiceTests : IDisposable
+public class VideoSlimmingServiceTests : TempDirectoryTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("slim-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     [Fact]
     public async Task SlimsToSmallerReadableMp4WithProgressAndFailsMissingInput()
     {
-        var clip = TestVideo.Make(_dir);
-        var missing = Path.Combine(_dir, "missing.mp4");
-        var outDir = Path.Combine(_dir, "out");
+        var clip = TestVideo.Make(Dir);
+        var missing = Path.Combine(Dir, "missing.mp4");
+        var outDir = Path.Combine(Dir, "out");
         var progress = new ProgressLog<(string InputPath, double Ratio)>();
 
         var results = await new VideoSlimmingService(outDir).RunBatchAsync(
