@@ -1,4 +1,5 @@
 using AIFileAssistant.Core.Models;
+using AIFileAssistant.Core.Services;
 using SkiaSharp;
 
 namespace AIFileAssistant.Core.Imaging;
@@ -89,11 +90,7 @@ public static class SkiaImage
     internal static ImageProcessResult Write(string inputPath, string outputDir, string fileName, byte[] bytes, int width, int height)
     {
         Directory.CreateDirectory(outputDir);
-        var target = Path.Combine(outputDir, fileName);
-        for (var i = 1; File.Exists(target); i++)
-        {
-            target = Path.Combine(outputDir, $"{Path.GetFileNameWithoutExtension(fileName)} ({i}){Path.GetExtension(fileName)}");
-        }
+        var target = OutputNaming.FreePath(outputDir, Path.GetFileNameWithoutExtension(fileName), Path.GetExtension(fileName));
         File.WriteAllBytes(target, bytes);
         return new ImageProcessResult(inputPath, target, new FileInfo(inputPath).Length, bytes.Length, width, height, null);
     }

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using AIFileAssistant.Core.DocumentScan;
+using AIFileAssistant.Core.Imaging;
 using AIFileAssistant.Core.Models;
 using SkiaSharp;
 
@@ -61,26 +62,26 @@ public sealed class DocumentScanBatchService
         }
     }
 
-    /// <summary>输出名为「原名_纠偏.png」；同一批里重名时依次加 _2、_3…</summary>
+    /// <summary>输出名为「原名_纠偏.png」；与已有文件或同一批里重名时加序号。</summary>
     private static string[] OutputPaths(IReadOnlyList<string> inputs, string outputDir)
     {
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         return inputs.Select(input =>
-        {
-            var stem = Path.GetFileNameWithoutExtension(input) + "_纠偏";
-            var name = stem + ".png";
-            for (int n = 2; !used.Add(name); n++) name = $"{stem}_{n}.png";
-            return Path.Combine(outputDir, name);
-        }).ToArray();
+            OutputNaming.FreePath(outputDir, Path.GetFileNameWithoutExtension(input) + "_纠偏", ".png", used)).ToArray();
     }
 
+    /// <summary>按拍摄方向转正后的像素；读不出时为 null。</summary>
     private static RgbaImage? Decode(string path)
     {
-        using var codec = SKCodec.Create(path);
-        if (codec is null) return null;
-        var info = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Rgba8888, SKAlphaType.Unpremul);
-        using var bitmap = SKBitmap.Decode(codec, info);
-        return bitmap is null ? null : new RgbaImage(info.Width, info.Height, bitmap.Bytes);
+        try
+        {
+            using var bitmap = SkiaImage.Load(path);
+            return new RgbaImage(bitmap.Width, bitmap.Height, bitmap.Bytes);
+        }
+        catch (InvalidDataException)
+        {
+            return null;
+        }
     }
 
     private static void Encode(RgbaImage image, string path)

@@ -7,7 +7,7 @@ public sealed class VideoConvertService
 {
     /// <summary>outputDir 下与输入同名、扩展名随目标的路径；已有同名文件时加序号。</summary>
     public static string DefaultOutputPath(string input, string outputDir, VideoConvertTarget target) =>
-        FfmpegProcess.FreePath(outputDir, Path.GetFileNameWithoutExtension(input), "." + target.ToString().ToLowerInvariant());
+        OutputNaming.FreePath(outputDir, Path.GetFileNameWithoutExtension(input), "." + target.ToString().ToLowerInvariant());
 
     /// <summary>progress 经调用方的同步上下文回调（界面线程上可直接更新控件）。</summary>
     public async Task<VideoConvertResult> ConvertAsync(

@@ -41,7 +41,7 @@ public sealed class VideoSlimmingService
         FfmpegProcess.Require();
         var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var outputs = paths
-            .Select(p => FfmpegProcess.FreePath(_outputDir, Path.GetFileNameWithoutExtension(p) + "_瘦身", ".mp4", taken))
+            .Select(p => OutputNaming.FreePath(_outputDir, Path.GetFileNameWithoutExtension(p) + "_瘦身", ".mp4", taken))
             .ToArray();
         var results = new VideoSlimResult[paths.Count];
         var parallel = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount / 2) };
