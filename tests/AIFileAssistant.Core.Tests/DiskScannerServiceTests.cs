@@ -21,6 +21,7 @@ public class DiskScannerServiceTests : TempDirectoryTest
         Write("edge.bin", 100);
         Write("sub/deep/big.bin", 300);
         Write("sub/mid.bin", 200);
+        Write(".hidden/dot.bin", 150);
         var seen = 0;
 
         var files = await _service.ScanLargeFilesAsync(Dir, 100, 2, new SyncProgress<int>(n => seen = n));
@@ -28,8 +29,8 @@ public class DiskScannerServiceTests : TempDirectoryTest
         Assert.Equal(["big.bin", "mid.bin"], files.Select(f => f.FileName));
         Assert.Equal(300, files[0].SizeBytes);
         Assert.Equal(Path.Combine(Dir, "sub", "deep", "big.bin"), files[0].FilePath);
-        Assert.Equal(4, seen);
-        Assert.Equal(3, (await _service.ScanLargeFilesAsync(Dir, 100, 10)).Count);
+        Assert.Equal(5, seen);
+        Assert.Equal(["big.bin", "mid.bin", "dot.bin", "edge.bin"], (await _service.ScanLargeFilesAsync(Dir, 100, 10)).Select(f => f.FileName));
     }
 
     [Fact]

@@ -7,7 +7,10 @@ namespace AIFileAssistant.Core.Services;
 /// </summary>
 public sealed class DiskScannerService
 {
-    private static readonly EnumerationOptions Options = new() { RecurseSubdirectories = true, IgnoreInaccessible = true };
+    private static readonly EnumerationOptions Options = new()
+    {
+        RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint
+    };
 
     /// <summary>不小于 minBytes 的文件，从大到小最多 maxResults 个；progress 报告已遍历的文件数。</summary>
     public Task<IReadOnlyList<LargeFileInfo>> ScanLargeFilesAsync(
