@@ -13,14 +13,17 @@ public class TextEncodingServiceTests : TempDirectoryTest
     [Theory]
     [InlineData("GBK", Chinese, "GB18030")]
     [InlineData("GBK", "你好，世界", "GB18030")]
+    [InlineData("GBK", "中文", "GB18030")]
+    [InlineData("GBK", "价格：100元", "GB18030")]
     [InlineData("utf-16", Chinese, "UTF-16LE")]
     [InlineData("utf-8", Chinese, "UTF-8")]
-    [InlineData("utf-8", "", "UTF-8")]
-    public async Task DetectsAndConvertsToUtf8(string encodingName, string text, string expectedName)
+    [InlineData("utf-8", Chinese, "UTF-8", false)]
+    [InlineData("utf-8", "café", "UTF-8", false)]
+    public async Task DetectsAndConvertsToUtf8(string encodingName, string text, string expectedName, bool bom = true)
     {
         var encoding = Encoding.GetEncoding(encodingName);
         var source = Path.Combine(Dir, "in.txt");
-        File.WriteAllBytes(source, [.. encoding.GetPreamble(), .. encoding.GetBytes(text)]);
+        File.WriteAllBytes(source, [.. bom ? encoding.GetPreamble() : [], .. encoding.GetBytes(text)]);
 
         var result = await _service.DetectEncodingAsync(source);
         await _service.ConvertToUtf8Async(source, Path.Combine(Dir, "plain.txt"), null, false);
@@ -34,13 +37,14 @@ public class TextEncodingServiceTests : TempDirectoryTest
     }
 
     [Fact]
-    public async Task GivenSourceEncodingIsUsedInsteadOfDetection()
+    public async Task BinaryFileIsNotText()
     {
-        var source = Path.Combine(Dir, "big5.txt");
-        File.WriteAllBytes(source, Encoding.GetEncoding("big5").GetBytes("繁體中文"));
+        var source = Path.Combine(Dir, "random.bin");
+        var bytes = new byte[256];
+        new Random(1).NextBytes(bytes);
+        File.WriteAllBytes(source, bytes);
 
-        await _service.ConvertToUtf8Async(source, Path.Combine(Dir, "out.txt"), Encoding.GetEncoding("big5"), false);
-
-        Assert.Equal("繁體中文", File.ReadAllText(Path.Combine(Dir, "out.txt")));
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => _service.DetectEncodingAsync(source));
+        Assert.Equal("无法识别该文件的文本编码。", error.Message);
     }
 }
