@@ -6,7 +6,7 @@ namespace AIFileAssistant.Core.Tests;
 public class VideoConvertServiceTests : TempDirectoryTest
 {
     [Theory]
-    [InlineData(VideoConvertTarget.Gif, "Input #0, gif", "Video: gif")]
+    [InlineData(VideoConvertTarget.Gif, "Input #0, gif", "Video: gif.* 160x120")]
     [InlineData(VideoConvertTarget.Mp3, "Input #0, mp3", "Audio: mp3")]
     public async Task ConvertsIntoTheTargetContainer(VideoConvertTarget target, string container, string stream)
     {
@@ -22,22 +22,25 @@ public class VideoConvertServiceTests : TempDirectoryTest
         var (exit, log) = TestVideo.Read(output);
         Assert.True(exit == 0, log);
         Assert.Contains(container, log);
-        Assert.Contains(stream, log);
+        Assert.Matches(stream, log);
         Assert.Contains("Duration: 00:00:01.0", log);
         Assert.True(ratios.WaitFor(r => r.Count > 0 && r.Max() > 0.9));
         Assert.EndsWith(" (2)." + target.ToString().ToLowerInvariant(),
             VideoConvertService.DefaultOutputPath(clip, Path.Combine(Dir, "out"), target));
     }
 
-    [Fact]
-    public async Task MissingInputFailsWithMessage()
+    [Theory]
+    [InlineData("none.mp4", 0, "找不到输入文件")]
+    [InlineData("clip.mp4", 5, "没有生成任何内容")]
+    public async Task MissingInputOrStartPastTheEndFailsWithMessage(string input, double start, string message)
     {
-        var output = Path.Combine(Dir, "none.mp3");
+        TestVideo.Make(Dir);
+        var output = Path.Combine(Dir, "out.gif");
         var result = await new VideoConvertService().ConvertAsync(
-            Path.Combine(Dir, "none.mp4"), output, new VideoConvertOptions(VideoConvertTarget.Mp3, 0, 0, 12, 480, 192));
+            Path.Combine(Dir, input), output, new VideoConvertOptions(VideoConvertTarget.Gif, start, 0, 12, 480, 192));
 
         Assert.False(result.Success);
-        Assert.False(string.IsNullOrEmpty(result.Error));
+        Assert.StartsWith(message, result.Error);
         Assert.False(File.Exists(output));
     }
 }
