@@ -35,6 +35,13 @@ public class VideoSlimmingServiceTests : TempDirectoryTest
         Assert.Equal(missing, results[1].InputPath);
         Assert.False(string.IsNullOrEmpty(results[1].Error));
         Assert.False(File.Exists(results[1].OutputPath));
+
+        var hevc = Assert.Single(await new VideoSlimmingService(outDir).RunBatchAsync(
+            [clip], new VideoSlimOptions { Tier = VideoSlimTier.Extreme, Codec = VideoSlimCodec.H265, RemoveAudio = true }));
+        Assert.True(hevc.Success, hevc.Error);
+        log = TestVideo.Read(hevc.OutputPath).Log;
+        Assert.Contains("Video: hevc", log);
+        Assert.DoesNotContain("Audio:", log);
     }
 }
 

@@ -56,11 +56,11 @@ public sealed class VideoSlimmingService
         var profile = GetProfile(options.Tier);
         var h265 = options.Codec == VideoSlimCodec.H265;
         var crf = options.CrfOverride ?? (h265 ? profile.H265Crf : profile.H264Crf);
-        var height = profile.MaxHeight > 0 ? $"min({profile.MaxHeight},ih)" : "ih";
+        string Even(string side) => profile.MaxHeight > 0 ? $"trunc(min({profile.MaxHeight},{side})/2)*2" : $"trunc({side}/2)*2";
         List<string> args =
         [
             "-i", input,
-            "-vf", $"scale=-2:'trunc({height}/2)*2'",
+            "-vf", $"scale='if(gte(iw,ih),-2,{Even("iw")})':'if(gte(iw,ih),{Even("ih")},-2)'",
             "-c:v", h265 ? "libx265" : "libx264", "-preset", profile.Preset, "-crf", crf.ToString(), "-pix_fmt", "yuv420p",
         ];
         if (h265)
