@@ -12,7 +12,7 @@ public class FileHashServiceTests : TempDirectoryTest
         File.WriteAllText(path, "abc");
         var service = new FileHashService();
 
-        var md5 = Assert.Single(await service.ComputeBatchAsync([path], HashAlgorithmType.Md5));
+        var md5 = Assert.Single(await service.ComputeBatchAsync([Path.Combine(Dir, "gone.txt"), path], HashAlgorithmType.Md5));
         var sha256 = await service.ComputeHashAsync(path, HashAlgorithmType.Sha256);
 
         Assert.Equal("900150983cd24fb0d6963f7d28e17f72", md5.HashString);

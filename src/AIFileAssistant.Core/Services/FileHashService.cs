@@ -3,7 +3,7 @@ using AIFileAssistant.Core.Models;
 
 namespace AIFileAssistant.Core.Services;
 
-/// <summary>文件哈希：MD5 / SHA-1 / SHA-256 / SHA-512，单个或批量计算，并与给定哈希比对。</summary>
+/// <summary>文件哈希：MD5 / SHA-1 / SHA-256 / SHA-512，单个或批量计算（批量时跳过读不了的文件），并与给定哈希比对。</summary>
 public sealed class FileHashService
 {
     public async Task<IReadOnlyList<FileHashResult>> ComputeBatchAsync(IEnumerable<string> files, HashAlgorithmType algorithm)
@@ -11,7 +11,14 @@ public sealed class FileHashService
         var results = new List<FileHashResult>();
         foreach (var file in files)
         {
-            results.Add(await ComputeHashAsync(file, algorithm));
+            try
+            {
+                results.Add(await ComputeHashAsync(file, algorithm));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // 读不了的文件跳过，不影响其余文件。
+            }
         }
 
         return results;
