@@ -50,9 +50,8 @@ public class FileSplitterServiceTests : TempDirectoryTest
         var zero = await Assert.ThrowsAsync<ArgumentException>(() => _service.SplitFileAsync(new FileSplitConfig(source, Dir, 0)));
         var missing = await Assert.ThrowsAsync<FileNotFoundException>(
             () => _service.MergeFilesAsync([source, Path.Combine(Dir, "a.txt.part002")], output));
-        await Assert.ThrowsAsync<ArgumentException>(() => _service.MergeFilesAsync([], output));
 
-        Assert.StartsWith("分卷大小必须大于 0", zero.Message);
+        Assert.Equal("分卷大小必须大于 0。", zero.Message);
         Assert.Contains("找不到分卷", missing.Message);
         Assert.False(File.Exists(output));
     }

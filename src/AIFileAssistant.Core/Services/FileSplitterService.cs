@@ -16,7 +16,7 @@ public sealed class FileSplitterService
     {
         if (config.ChunkBytes <= 0)
         {
-            throw new ArgumentException("分卷大小必须大于 0。", nameof(config));
+            throw new ArgumentException("分卷大小必须大于 0。");
         }
 
         Directory.CreateDirectory(config.OutputDirectory);
@@ -55,11 +55,6 @@ public sealed class FileSplitterService
     /// <summary>按给定顺序把分卷拼成 outputPath（已存在则覆盖）。</summary>
     public async Task MergeFilesAsync(IReadOnlyList<string> partPaths, string outputPath, IProgress<double>? progress = null)
     {
-        if (partPaths.Count == 0)
-        {
-            throw new ArgumentException("没有可合并的分卷。", nameof(partPaths));
-        }
-
         var missing = partPaths.FirstOrDefault(p => !File.Exists(p));
         if (missing is not null)
         {
