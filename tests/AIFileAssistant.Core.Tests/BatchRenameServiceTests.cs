@@ -64,6 +64,6 @@ public class BatchRenameServiceTests : TempDirectoryTest
         var preview = _service.GeneratePreview(Files("x.txt"), config);
 
         Assert.True(Assert.Single(preview).HasConflict);
-        Assert.Equal(0, _service.ExecuteRename(preview, false));
+        Assert.Equal(0, _service.ExecuteRename(preview, true));
     }
 }

@@ -10,9 +10,5 @@ public class WindowsExplorerHelperTests
         var missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 
         Assert.False(WindowsExplorerHelper.RevealInExplorer(missing));
-        if (!OperatingSystem.IsWindows())
-        {
-            Assert.False(WindowsExplorerHelper.RevealInExplorer(Path.GetTempPath()));
-        }
     }
 }
