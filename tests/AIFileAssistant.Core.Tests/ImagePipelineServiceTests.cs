@@ -1,4 +1,3 @@
-using System.Text;
 using AIFileAssistant.Core.Imaging;
 using AIFileAssistant.Core.Models;
 using AIFileAssistant.Core.Services;
@@ -173,42 +172,5 @@ public class ImagePipelineServiceTests : ImageTestBase
         Assert.Equal((20, 30), SkiaImage.Identify(stripped.OutputPath!));
         Assert.True(Pixel(stripped.OutputPath, 15, 15).Red > 200);
         Assert.True(Pixel(stripped.OutputPath, 4, 15).Red < 60);
-    }
-
-    /// <summary>
-    /// 在 JPEG 的 SOI 之后插入 APP1 Exif 段：小端 TIFF 头与一个 IFD0（标签须按升序）；
-    /// 字符串写成 ASCII 放在目录之后，ushort 写成内联的 SHORT。
-    /// </summary>
-    private static byte[] WithExif(byte[] jpeg, params (ushort Tag, object Value)[] entries)
-    {
-        var tiff = new MemoryStream();
-        using (var writer = new BinaryWriter(tiff))
-        {
-            writer.Write("II*\0"u8);
-            writer.Write(8);
-            writer.Write((short)entries.Length);
-            var offset = 8 + 2 + entries.Length * 12 + 4;
-            foreach (var (tag, value) in entries)
-            {
-                writer.Write(tag);
-                if (value is ushort number)
-                {
-                    writer.Write((short)3);
-                    writer.Write(1);
-                    writer.Write((int)number);
-                    continue;
-                }
-                var length = ((string)value).Length + 1;
-                writer.Write((short)2);
-                writer.Write(length);
-                writer.Write(offset);
-                offset += length;
-            }
-            writer.Write(0);
-            foreach (var value in entries.Select(e => e.Value).OfType<string>()) writer.Write(Encoding.ASCII.GetBytes(value + "\0"));
-        }
-        var body = tiff.ToArray();
-        var size = 2 + 6 + body.Length;
-        return [.. jpeg[..2], 0xFF, 0xE1, (byte)(size >> 8), (byte)size, .. "Exif\0\0"u8, .. body, .. jpeg[2..]];
     }
 }

@@ -40,4 +40,18 @@ public class PrivacyRedactionServiceTests : ImageTestBase
             if (style == RedactionStyle.SolidFill) Assert.Equal(SKColors.Black, after.GetPixel(40, 40));
         }
     }
+
+    [Fact]
+    public async Task RegionsOfARotatedPhotoAreTakenOnTheRawFrame()
+    {
+        // 原始帧 80×40、方向 6（显示时顺时针转 90°）：原始帧左上角 20×20 转正后在右上角。
+        var photo = Draw("phone.jpg", 80, 40, Fill(SKColors.White), SKEncodedImageFormat.Jpeg, 95);
+        File.WriteAllBytes(photo, WithExif(File.ReadAllBytes(photo), (0x0112, (ushort)6)));
+
+        var result = (await _service.ApplyAsync([photo], [new RedactionRegion(0, 0, 0.25, 0.5)], RedactionStyle.SolidFill, 0, Out()))[0];
+
+        Assert.Equal((40, 80), (result.Width, result.Height));
+        Assert.True(Pixel(result.OutputPath, 30, 10).Red < 40);
+        Assert.True(Pixel(result.OutputPath, 10, 10).Red > 215);
+    }
 }

@@ -26,10 +26,16 @@ public static class SkiaImage
 
     internal static SKBitmap Load(string path)
     {
+        var (bitmap, origin) = Decode(path);
+        return Orient(bitmap, origin);
+    }
+
+    /// <summary>未转正的原始帧与它的拍摄方向。</summary>
+    private static (SKBitmap Bitmap, SKEncodedOrigin Origin) Decode(string path)
+    {
         using var codec = OpenCodec(path) ?? throw Unreadable(path);
-        var bitmap = SKBitmap.Decode(codec, new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Rgba8888, SKAlphaType.Premul))
-            ?? throw Unreadable(path);
-        return Orient(bitmap, codec.EncodedOrigin);
+        return (SKBitmap.Decode(codec, new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Rgba8888, SKAlphaType.Premul))
+            ?? throw Unreadable(path), codec.EncodedOrigin);
     }
 
     internal static SKBitmap Scale(SKBitmap source, int width, int height) =>
@@ -99,12 +105,17 @@ public static class SkiaImage
         Write(inputPath, outputDir, Path.GetFileNameWithoutExtension(inputPath) + Extension(format),
             Encode(bitmap, format, quality), bitmap.Width, bitmap.Height);
 
-    /// <summary>读入、变换、按给定格式（默认沿用源格式）写出一张图片。变换可原地修改，也可返回新位图。</summary>
+    /// <summary>
+    /// 读入、变换、按给定格式（默认沿用源格式）写出一张图片。变换可原地修改，也可返回新位图。
+    /// rawFrame 时变换作用在未转正的原始帧上（界面按原始帧量取的区域），写出前再转正。
+    /// </summary>
     internal static ImageProcessResult Transform(string path, string outputDir, ImageTargetFormat? format, int quality,
-        Func<SKBitmap, SKBitmap> transform)
+        Func<SKBitmap, SKBitmap> transform, bool rawFrame = false)
     {
-        using var source = Load(path);
+        var (decoded, origin) = Decode(path);
+        using var source = rawFrame ? decoded : Orient(decoded, origin);
         var result = transform(source);
+        if (rawFrame) result = Orient(result, origin);
         try
         {
             return Save(path, result, outputDir, format ?? FormatOf(path), quality);
@@ -142,8 +153,8 @@ public static class SkiaImage
     });
 
     internal static Task<IReadOnlyList<ImageProcessResult>> TransformAllAsync(IReadOnlyList<string> paths, string outputDir,
-        ImageTargetFormat? format, int quality, IProgress<int>? progress, Func<SKBitmap, SKBitmap> transform) =>
-        BatchAsync(paths, progress, path => Transform(path, outputDir, format, quality, transform));
+        ImageTargetFormat? format, int quality, IProgress<int>? progress, Func<SKBitmap, SKBitmap> transform, bool rawFrame = false) =>
+        BatchAsync(paths, progress, path => Transform(path, outputDir, format, quality, transform, rawFrame));
 
     private static SKCodec? OpenCodec(string path) => File.Exists(path) ? SKCodec.Create(path) : null;
 

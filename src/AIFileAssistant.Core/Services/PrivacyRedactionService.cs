@@ -4,7 +4,7 @@ using SkiaSharp;
 
 namespace AIFileAssistant.Core.Services;
 
-/// <summary>给图片上的框选区域打码（马赛克、高斯模糊或纯色覆盖），导出副本，区域外的像素不变。</summary>
+/// <summary>给图片上的框选区域打码（马赛克、高斯模糊或纯色覆盖），导出转正后的副本，区域外的像素不变。区域按未转正的原始帧量取。</summary>
 public sealed class PrivacyRedactionService
 {
     /// <param name="intensity">马赛克为格子边长（像素），模糊为强度 1–30，纯色覆盖不用。</param>
@@ -30,7 +30,7 @@ public sealed class PrivacyRedactionService
                 }
             }
             return image;
-        });
+        }, rawFrame: true);
 
     /// <summary>区域按 cell×cell 的格子切开，每格填成格内的平均色。</summary>
     private static void Mosaic(SKBitmap image, SKRectI rect, int cell)

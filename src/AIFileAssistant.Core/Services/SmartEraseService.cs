@@ -21,7 +21,7 @@ public sealed class SmartEraseService
                 if (!hole.IsEmpty) Fill(image, hole, Math.Clamp(iterations, 0, MaxIterations));
             }
             return image;
-        })));
+        }, rawFrame: true)));
 
     private static void Fill(SKBitmap image, SKRectI hole, int iterations)
     {
