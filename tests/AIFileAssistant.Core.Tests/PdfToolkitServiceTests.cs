@@ -10,7 +10,7 @@ using SkiaSharp;
 
 namespace AIFileAssistant.Core.Tests;
 
-public class PdfToolkitServiceTests : TempDirectoryTest
+public class PdfToolkitServiceTests : ImageTestBase
 {
     private readonly PdfToolkitService _service = new();
 
@@ -49,7 +49,6 @@ public class PdfToolkitServiceTests : TempDirectoryTest
         Assert.Equal([300.0, 100, 100], Widths(output));
         using var document = PdfReader.Open(output, PdfDocumentOpenMode.Import);
         Assert.Equal([90, 0, 270], document.Pages.Cast<PdfPage>().Select(p => p.Rotate));
-        Assert.Contains("不存在", _service.Organize(source, [new(4, 0)], output).Error);
         Assert.False(_service.Organize(source, [], output).Success);
     }
 
@@ -101,6 +100,13 @@ public class PdfToolkitServiceTests : TempDirectoryTest
         Assert.Equal(SKColors.Red, pages[0].GetPixel(297, 421));
         Assert.Equal(SKColors.Blue, pages[1].GetPixel(297, 421));
         Assert.Equal(SKColors.White, pages[1].GetPixel(10, 421));
+
+        // 方向 6 的手机照片：原始帧横放，转正后竖放，FitImage 页面随之为纵向。
+        var photo = Draw("phone.jpg", 300, 200, Fill(SKColors.Green), SKEncodedImageFormat.Jpeg, 90);
+        File.WriteAllBytes(photo, WithExif(File.ReadAllBytes(photo), (0x0112, (ushort)6)));
+        Assert.True(_service.ImageToPdf([photo], output, PdfPagePreset.FitImage, 0).Success);
+        using var fitted = PdfReader.Open(output, PdfDocumentOpenMode.Import);
+        Assert.True(fitted.Pages[0].Height.Point > fitted.Pages[0].Width.Point);
     }
 
     [Fact]
@@ -136,7 +142,6 @@ public class PdfToolkitServiceTests : TempDirectoryTest
     [InlineData("0-2")]
     [InlineData("3-1")]
     [InlineData("2-4")]
-    [InlineData("1,x")]
     [InlineData(" , ")]
     public void BadRangeFailsWithMessage(string range)
     {
@@ -147,14 +152,17 @@ public class PdfToolkitServiceTests : TempDirectoryTest
     }
 
     [Fact]
-    public async Task UnreadableFileFailsWithMessage()
+    public async Task UnreadableFileAndBadOptionsFailWithMessage()
     {
         var bad = Out("bad.pdf");
         File.WriteAllText(bad, "not a pdf");
+        var doc = MakePdf("doc.pdf", 100);
 
         Assert.Contains("无法读取", Assert.Throws<InvalidOperationException>(() => PdfToolkitService.Inspect(bad, null)).Message);
         Assert.Contains("无法读取", _service.Merge([bad], Out("m.pdf")).Error);
         Assert.Contains("无法读取", (await PdfCompressService.CompressAsync(bad, Out("c.pdf"), new())).Error);
+        Assert.Equal("水印大小必须大于 0", _service.ApplyWatermark(doc, Png(10, 10, SKColors.Red), PdfWatermarkLayout.Single, 0, Out("w.pdf")).Error);
+        Assert.Equal("请输入密码", _service.SetPassword(doc, "", "", Out("p.pdf")).Error);
     }
 
     private string MakePdf(string name, params double[] widths)

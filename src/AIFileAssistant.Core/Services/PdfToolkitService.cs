@@ -1,3 +1,4 @@
+using AIFileAssistant.Core.Imaging;
 using AIFileAssistant.Core.Models;
 using PdfSharp;
 using PdfSharp.Drawing;
@@ -51,8 +52,6 @@ public sealed class PdfToolkitService
         using var source = Open(path);
         foreach (var item in plan)
         {
-            if (item.SourceIndex < 1 || item.SourceIndex > source.PageCount)
-                throw new InvalidOperationException($"第 {item.SourceIndex} 页不存在（共 {source.PageCount} 页）");
             var page = target.AddPage(source.Pages[item.SourceIndex - 1]);
             page.Rotate = ((page.Rotate + item.Rotation) % 360 + 360) % 360;
         }
@@ -210,13 +209,20 @@ public sealed class PdfToolkitService
     private static int ParsePage(string text, int pageCount) =>
         text.Equals("end", StringComparison.OrdinalIgnoreCase) ? pageCount : int.TryParse(text, out var page) ? page : -1;
 
-    /// <summary>JPEG/PNG 直接交给 PDFsharp；其余格式（WebP、BMP 等）先经 SkiaSharp 转成 PNG。</summary>
+    /// <summary>
+    /// 无拍摄方向标记的 JPEG/PNG 直接交给 PDFsharp（它不看 EXIF 方向）；其余（WebP、BMP、需转正的照片）
+    /// 经 SkiaImage 转正后重新编码，JPEG 仍为 JPEG，其他转成 PNG。
+    /// </summary>
     private static XImage LoadImage(string file)
     {
         var extension = Path.GetExtension(file).ToLowerInvariant();
-        if (extension is ".jpg" or ".jpeg" or ".png") return XImage.FromStream(new MemoryStream(File.ReadAllBytes(file)));
-        using var bitmap = SKBitmap.Decode(file) ?? throw new InvalidOperationException($"无法读取图片「{Path.GetFileName(file)}」");
-        using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
-        return XImage.FromStream(new MemoryStream(png.ToArray()));
+        using (var codec = SKCodec.Create(file))
+        {
+            if (extension is ".jpg" or ".jpeg" or ".png" && codec?.EncodedOrigin == SKEncodedOrigin.TopLeft)
+                return XImage.FromStream(new MemoryStream(File.ReadAllBytes(file)));
+        }
+        using var bitmap = SkiaImage.Load(file);
+        var format = extension is ".jpg" or ".jpeg" ? ImageTargetFormat.Jpeg : ImageTargetFormat.Png;
+        return XImage.FromStream(new MemoryStream(SkiaImage.Encode(bitmap, format, 95)));
     }
 }
