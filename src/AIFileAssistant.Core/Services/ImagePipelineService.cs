@@ -37,7 +37,7 @@ public sealed class ImagePipelineService
         string outputDir, IProgress<int>? progress = null) =>
         SkiaImage.TransformAllAsync(paths, outputDir, format, quality, progress, image => image);
 
-    /// <summary>按质量重新编码并可限制最长边（0 为不限）；结果不比原图小时原样保留原图。</summary>
+    /// <summary>按质量重新编码并可限制最长边（0 为不限）；结果不小于原图的 99% 时原样保留原图。</summary>
     public Task<IReadOnlyList<ImageProcessResult>> CompressAsync(IReadOnlyList<string> paths, int quality, int maxLongEdge,
         string outputDir, IProgress<int>? progress = null) => SkiaImage.BatchAsync(paths, progress, path =>
     {
@@ -48,7 +48,7 @@ public sealed class ImagePipelineService
         var image = fitted ?? source;
         var format = SkiaImage.FormatOf(path) is ImageTargetFormat.Bmp ? ImageTargetFormat.Png : SkiaImage.FormatOf(path);
         var bytes = SkiaImage.Encode(image, format, quality);
-        return bytes.Length < new FileInfo(path).Length
+        return bytes.Length < new FileInfo(path).Length * 0.99
             ? SkiaImage.Write(path, outputDir, Path.GetFileNameWithoutExtension(path) + SkiaImage.Extension(format), bytes, image.Width, image.Height)
             : SkiaImage.Write(path, outputDir, Path.GetFileName(path), File.ReadAllBytes(path), source.Width, source.Height);
     });
