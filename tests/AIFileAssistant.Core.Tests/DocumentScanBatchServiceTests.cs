@@ -77,49 +77,56 @@ public class DocumentScanBatchServiceTests : TempDirectoryTest
     [Fact]
     public void FilterModesEnhanceBinarizeAndDenoise()
     {
-        // 浅色纸上三条 3 像素粗的深色笔画，外加一个孤立噪点 (50,75)。
-        var image = new RgbaImage(120, 120);
-        for (int y = 0; y < 120; y++)
+        // 浅色纸上三条 3 像素粗的深色笔画，外加一个孤立噪点 (50,75)；找不到纸的边框，整张图做增强。
+        var input = Save("strokes.png", 120, 120, canvas =>
         {
-            for (int x = 0; x < 120; x++)
-            {
-                bool ink = (x == 50 && y == 75) || (x is >= 10 and < 110 && y % 30 < 3 && y >= 30);
-                byte[] rgba = ink ? [60, 60, 60, 255] : [180, 190, 200, 255];
-                rgba.CopyTo(image.Pixels, (y * 120 + x) * 4);
-            }
+            canvas.Clear(new SKColor(180, 190, 200));
+            using var ink = new SKPaint { Color = new SKColor(60, 60, 60) };
+            for (var y = 30; y < 120; y += 30) canvas.DrawRect(10, y, 100, 3, ink);
+            canvas.DrawRect(50, 75, 1, 1, ink);
+        });
+        SKBitmap Run(DocumentFilterMode mode)
+        {
+            var result = Assert.Single(_service.RunBatch([input], Path.Combine(Dir, mode.ToString()), mode));
+            Assert.False(result.Detected);
+            return SKBitmap.Decode(result.OutputPath);
         }
-        byte At(RgbaImage img, int x, int y) => img.Pixels[(y * 120 + x) * 4];
+        static byte At(SKBitmap image, int x, int y) => image.GetPixel(x, y).Red;
 
-        Assert.Equal(image.Pixels, DocumentEnhancer.Apply(image, DocumentFilterMode.None).Pixels);
+        using (var source = SKBitmap.Decode(input))
+        using (var none = Run(DocumentFilterMode.None))
+        {
+            Assert.Equal(source.Pixels, none.Pixels);
+        }
 
-        var gray = DocumentEnhancer.Apply(image, DocumentFilterMode.GrayscaleEnhance);
-        Assert.All(gray.Pixels.Chunk(4), p => Assert.True(p[0] == p[1] && p[1] == p[2]));
+        using var gray = Run(DocumentFilterMode.GrayscaleEnhance);
+        Assert.All(gray.Pixels, p => Assert.True(p.Red == p.Green && p.Green == p.Blue));
         Assert.Equal((0, 255), (At(gray, 60, 31), At(gray, 60, 45)));
 
-        var mono = DocumentEnhancer.Apply(image, DocumentFilterMode.MonoThreshold);
-        Assert.All(mono.Pixels, v => Assert.True(v is 0 or 255));
+        using var mono = Run(DocumentFilterMode.MonoThreshold);
+        Assert.All(mono.Pixels, p => Assert.True(p == SKColors.Black || p == SKColors.White));
         Assert.Equal((0, 255, 0), (At(mono, 60, 31), At(mono, 60, 45), At(mono, 50, 75)));
 
-        var clean = DocumentEnhancer.Apply(image, DocumentFilterMode.MonoThresholdDenoise);
+        using var clean = Run(DocumentFilterMode.MonoThresholdDenoise);
         Assert.Equal((0, 255, 255), (At(clean, 60, 31), At(clean, 60, 45), At(clean, 50, 75)));
     }
 
     [Fact]
-    public void CancellationLeavesUndoneInputsMarkedCancelled()
+    public void CancelledBatchWritesAndReportsNothing()
     {
-        var first = Save("page0.png", 600, 500, canvas => canvas.Clear(SKColors.Gray));
-        var inputs = Enumerable.Range(0, 12).Select(i => Path.Combine(Dir, $"page{i}.png")).ToList();
-        inputs.Skip(1).ToList().ForEach(path => File.Copy(first, path));
+        var inputs = Enumerable.Range(0, 3).Select(i => Save($"page{i}.png", 60, 50, canvas => canvas.Clear(SKColors.Gray))).ToList();
         var outDir = Path.Combine(Dir, "out");
-        using var cts = new CancellationTokenSource();
+        var reports = new List<(string, double)>();
 
-        var results = _service.RunBatch(inputs, outDir, DocumentFilterMode.None, new SyncProgress<(string, double)>(_ => cts.Cancel()), cts.Token);
+        var results = _service.RunBatch(inputs, outDir, DocumentFilterMode.None, new SyncProgress<(string, double)>(reports.Add), new CancellationToken(true));
 
-        Assert.Contains(results, r => r.Success);
-        var cancelled = results.Where(r => r.Error == "已取消").ToList();
-        Assert.NotEmpty(cancelled);
-        Assert.All(cancelled, r => Assert.Null(r.OutputPath));
-        Assert.Equal(results.Count(r => r.Success), Directory.GetFiles(outDir).Length);
+        Assert.All(results, r =>
+        {
+            Assert.Equal("已取消", r.Error);
+            Assert.Null(r.OutputPath);
+        });
+        Assert.False(Directory.Exists(outDir));
+        Assert.Empty(reports);
     }
 
     private string Save(string name, int width, int height, Action<SKCanvas> draw)

@@ -5,7 +5,7 @@ namespace AIFileAssistant.Core.DocumentScan;
 /// <summary>
 /// 在缩小的灰度图上按大津阈值分出亮的纸张，取最大连通块的凸包中面积最大的内接四边形作为四角。
 /// </summary>
-public static class DocumentDetector
+internal static class DocumentDetector
 {
     private const int WorkSize = 512;
     private const double MinContrast = 40;

@@ -1,7 +1,7 @@
 namespace AIFileAssistant.Core.DocumentScan;
 
 /// <summary>文档增强：灰度拉伸对比度、局部自适应二值化、去除孤立噪点。</summary>
-public static class DocumentEnhancer
+internal static class DocumentEnhancer
 {
     private const int Sensitivity = 15;
 

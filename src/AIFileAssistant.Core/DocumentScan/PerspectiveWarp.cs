@@ -3,7 +3,7 @@ using System.Numerics;
 namespace AIFileAssistant.Core.DocumentScan;
 
 /// <summary>透视矫正：把四边形区域按单应变换拉成正置矩形，双线性取样。</summary>
-public static class PerspectiveWarp
+internal static class PerspectiveWarp
 {
     /// <summary>corners 依次为左上、右上、右下、左下；结果宽高取对边中较长的一条。</summary>
     public static RgbaImage Warp(RgbaImage source, Vector2[] corners)

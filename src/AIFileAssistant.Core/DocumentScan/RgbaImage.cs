@@ -1,7 +1,7 @@
 namespace AIFileAssistant.Core.DocumentScan;
 
 /// <summary>内存中的 RGBA 图像：每像素 4 字节，逐行排列。</summary>
-public sealed record RgbaImage(int Width, int Height, byte[] Pixels)
+internal sealed record RgbaImage(int Width, int Height, byte[] Pixels)
 {
     public RgbaImage(int width, int height) : this(width, height, new byte[width * height * 4])
     {
