@@ -9,13 +9,15 @@ using Microsoft.Win32;
 namespace AIFileAssistant.Core.Services;
 
 /// <summary>
-/// 开机启动项：HKCU/HKLM 的 Run 键、用户与全局启动文件夹、登录时触发的计划任务（仅 Windows）。
+/// 开机启动项：HKCU/HKLM（64 位与 32 位视图）的 Run 键、用户与全局启动文件夹、登录时触发的计划任务（仅 Windows）。
 /// 禁用注册表项时原命令备份到本工具数据目录再删除，启动文件夹项移入备份目录；启用时从备份恢复。
+/// 在任务管理器或“设置”里关掉的项留在原处、只在 StartupApproved 下记一个首字节为奇数的值，启用时删掉该值。
 /// 计划任务用 schtasks 启用或禁用。
 /// </summary>
 public sealed class StartupItemsService
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private const string ApprovedKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\";
     private readonly string _backupDirectory = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Toolverse", "StartupBackup");
 
@@ -46,8 +48,10 @@ public sealed class StartupItemsService
     private List<StartupItem> ReadRegistryAndFolders()
     {
         var list = new List<StartupItem>();
-        list.AddRange(ReadRun(Registry.CurrentUser, StartupItemType.RunUser));
-        list.AddRange(ReadRun(Registry.LocalMachine, StartupItemType.RunGlobal));
+        foreach (var type in new[] { StartupItemType.RunUser, StartupItemType.RunGlobal })
+        {
+            list.AddRange(RunHives(type).SelectMany(hive => ReadRun(hive, type)));
+        }
         list.AddRange(LoadRunBackups());
         foreach (var type in new[] { StartupItemType.StartupFolderUser, StartupItemType.StartupFolderGlobal })
         {
@@ -62,14 +66,16 @@ public sealed class StartupItemsService
     {
         try
         {
+            if (enable) ClearSwitchedOff(item);
             if (item.Type is StartupItemType.RunUser or StartupItemType.RunGlobal) return ToggleRun(item, enable);
 
+            var file = Path.GetFileName(item.TargetPath);
             var from = enable ? FolderBackup(item.Type) : StartupFolder(item.Type);
             var to = enable ? StartupFolder(item.Type) : FolderBackup(item.Type);
-            var source = Path.Combine(from, Path.GetFileName(item.TargetPath));
-            if (!File.Exists(source)) return false;
+            var source = Path.Combine(from, file);
+            if (!File.Exists(source)) return enable && File.Exists(Path.Combine(to, file));
             Directory.CreateDirectory(to);
-            File.Move(source, Path.Combine(to, Path.GetFileName(source)));
+            File.Move(source, Path.Combine(to, file));
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException)
@@ -81,13 +87,12 @@ public sealed class StartupItemsService
     [SupportedOSPlatform("windows")]
     private bool ToggleRun(StartupItem item, bool enable)
     {
-        var hive = item.Type == StartupItemType.RunUser ? Registry.CurrentUser : Registry.LocalMachine;
-        using var key = hive.CreateSubKey(RunKey, true);
+        using var key = OpenRunKey(item);
         var backups = LoadRunBackups().ToList();
         if (enable)
         {
             var backup = backups.FirstOrDefault(b => b.Name == item.Name && b.Type == item.Type);
-            if (backup is null) return false;
+            if (backup is null) return key.GetValue(item.Name) is not null;
             key.SetValue(item.Name, backup.Command, backup.Command.Contains('%') ? RegistryValueKind.ExpandString : RegistryValueKind.String);
             backups.Remove(backup);
         }
@@ -102,6 +107,48 @@ public sealed class StartupItemsService
         File.WriteAllText(RunBackupFile, JsonSerializer.Serialize(backups));
         if (!enable) key.DeleteValue(item.Name, false);
         return true;
+    }
+
+    /// <summary>Run 值所在的键（HKLM 先看 32 位视图）；哪里都没有时为 64 位视图的键，恢复的值写到那里。</summary>
+    [SupportedOSPlatform("windows")]
+    private static RegistryKey OpenRunKey(StartupItem item)
+    {
+        var hives = RunHives(item.Type);
+        foreach (var hive in hives.Skip(1))
+        {
+            var key = hive.OpenSubKey(RunKey, true);
+            if (key?.GetValue(item.Name) is not null) return key;
+            key?.Dispose();
+        }
+        return hives[0].CreateSubKey(RunKey, true);
+    }
+
+    [SupportedOSPlatform("windows")]
+    private static RegistryKey[] RunHives(StartupItemType type) =>
+        type == StartupItemType.RunUser ? [Registry.CurrentUser]
+        : Environment.Is64BitOperatingSystem ? [RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64), RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)]
+        : [Registry.LocalMachine];
+
+    [SupportedOSPlatform("windows")]
+    private static RegistryKey ApprovedHive(StartupItemType type) =>
+        type is StartupItemType.RunUser or StartupItemType.StartupFolderUser ? Registry.CurrentUser : Registry.LocalMachine;
+
+    [SupportedOSPlatform("windows")]
+    private static bool SwitchedOff(StartupItemType type, string subKey, string name)
+    {
+        using var key = ApprovedHive(type).OpenSubKey(ApprovedKey + subKey);
+        return key?.GetValue(name) is byte[] { Length: > 0 } state && (state[0] & 1) == 1;
+    }
+
+    [SupportedOSPlatform("windows")]
+    private static void ClearSwitchedOff(StartupItem item)
+    {
+        var isRun = item.Type is StartupItemType.RunUser or StartupItemType.RunGlobal;
+        foreach (var subKey in isRun ? new[] { "Run", "Run32" } : ["StartupFolder"])
+        {
+            using var key = ApprovedHive(item.Type).OpenSubKey(ApprovedKey + subKey, true);
+            key?.DeleteValue(isRun ? item.Name : Path.GetFileName(item.TargetPath), false);
+        }
     }
 
     private IEnumerable<StartupItem> LoadRunBackups()
@@ -123,10 +170,11 @@ public sealed class StartupItemsService
         {
             using var key = hive.OpenSubKey(RunKey);
             if (key is null) return Array.Empty<StartupItem>();
+            var approved = hive.View == RegistryView.Registry32 ? "Run32" : "Run";
             return key.GetValueNames()
                 .Select(name => (Name: name, Command: key.GetValue(name) as string))
                 .Where(v => !string.IsNullOrWhiteSpace(v.Name) && !string.IsNullOrWhiteSpace(v.Command))
-                .Select(v => new StartupItem(v.Name, v.Command!, SystemCommand.Split(v.Command!).File, type, true))
+                .Select(v => new StartupItem(v.Name, v.Command!, SystemCommand.Split(v.Command!).File, type, !SwitchedOff(type, approved, v.Name)))
                 .ToList();
         }
         catch (Exception ex) when (ex is SecurityException or UnauthorizedAccessException or IOException)
@@ -135,12 +183,13 @@ public sealed class StartupItemsService
         }
     }
 
+    [SupportedOSPlatform("windows")]
     private static IEnumerable<StartupItem> ListFolder(string folder, StartupItemType type, bool enabled)
     {
         if (!Directory.Exists(folder)) return Array.Empty<StartupItem>();
         return Directory.EnumerateFiles(folder)
             .Where(f => !Path.GetFileName(f).Equals("desktop.ini", StringComparison.OrdinalIgnoreCase))
-            .Select(f => new StartupItem(Path.GetFileNameWithoutExtension(f), "", f, type, enabled))
+            .Select(f => new StartupItem(Path.GetFileNameWithoutExtension(f), "", f, type, enabled && !SwitchedOff(type, "StartupFolder", Path.GetFileName(f))))
             .ToList();
     }
 
