@@ -1,5 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
+using System.Text;
 
 namespace AIFileAssistant.Core.Services;
 
@@ -22,9 +24,10 @@ internal static class SystemCommand
         return end < 0 || end >= command.Length ? (command, "") : (command[..end], command[end..].Trim());
     }
 
-    /// <summary>不弹窗地运行一个命令并等它结束，返回退出码与标准输出；启动不了时退出码为 -1。</summary>
+    /// <summary>不弹窗地运行一个命令并等它结束，返回退出码与标准输出（Windows 上按控制台的 OEM 代码页解码）；启动不了时退出码为 -1。</summary>
     public static async Task<(int ExitCode, string Output)> RunAsync(string file, string arguments)
     {
+        var oem = OperatingSystem.IsWindows() ? CodePagesEncodingProvider.Instance.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage) : null;
         try
         {
             using var process = Process.Start(new ProcessStartInfo(file, arguments)
@@ -33,6 +36,8 @@ internal static class SystemCommand
                 CreateNoWindow = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
+                StandardOutputEncoding = oem,
+                StandardErrorEncoding = oem,
             });
             if (process is null) return (-1, "");
             var error = process.StandardError.ReadToEndAsync();
