@@ -57,8 +57,15 @@ public sealed class AppUninstallerService
         {
             foreach (var relative in relatives.Where(r => !SystemSoftwareKeys.Contains(r, StringComparer.OrdinalIgnoreCase)))
             {
-                using var key = Registry.CurrentUser.OpenSubKey(Path.Combine("Software", relative));
-                if (key is not null) found.Add(new AppResidualItem(key.Name, "用户注册表配置", AppResidualType.Registry, 0, true));
+                try
+                {
+                    using var key = Registry.CurrentUser.OpenSubKey(Path.Combine("Software", relative));
+                    if (key is not null) found.Add(new AppResidualItem(key.Name, "用户注册表配置", AppResidualType.Registry, 0, true));
+                }
+                catch (SecurityException)
+                {
+                    // 无权读取的键不列出。
+                }
             }
         }
 
@@ -114,7 +121,7 @@ public sealed class AppUninstallerService
             using var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = true });
             if (process is null) return (false, $"未能启动「{app.DisplayName}」的卸载程序。");
             await process.WaitForExitAsync();
-            return process.ExitCode == 0
+            return process.ExitCode is 0 or 3010 or 1641
                 ? (true, $"「{app.DisplayName}」的卸载程序已运行完毕，可扫描残留。")
                 : (false, $"「{app.DisplayName}」的卸载程序退出代码 {process.ExitCode}，可能已取消或失败。");
         }
@@ -153,11 +160,11 @@ public sealed class AppUninstallerService
     private static IEnumerable<InstalledAppItem> ReadUninstallKey(RegistryHive hive, RegistryView view)
     {
         var apps = new List<InstalledAppItem>();
-        try
+        using var root = RegistryKey.OpenBaseKey(hive, view);
+        using var uninstall = root.OpenSubKey(UninstallKey);
+        foreach (var subName in uninstall?.GetSubKeyNames() ?? [])
         {
-            using var root = RegistryKey.OpenBaseKey(hive, view);
-            using var uninstall = root.OpenSubKey(UninstallKey);
-            foreach (var subName in uninstall?.GetSubKeyNames() ?? [])
+            try
             {
                 using var key = uninstall!.OpenSubKey(subName);
                 var name = (key?.GetValue("DisplayName") as string)?.Trim();
@@ -166,10 +173,10 @@ public sealed class AppUninstallerService
                 apps.Add(new InstalledAppItem(name, key!.GetValue("DisplayVersion") as string ?? "", key.GetValue("Publisher") as string ?? "",
                     key.GetValue("InstallLocation") as string ?? "", (key.GetValue("EstimatedSize") as int? ?? 0) * 1024L, command));
             }
-        }
-        catch (Exception ex) when (ex is SecurityException or UnauthorizedAccessException or IOException)
-        {
-            // 读不到的键跳过，其余照常列出。
+            catch (Exception ex) when (ex is SecurityException or UnauthorizedAccessException or IOException)
+            {
+                // 读不到的键跳过，其余照常列出。
+            }
         }
         return apps;
     }
