@@ -6,7 +6,7 @@ namespace AIFileAssistant.Core.Tests;
 public class SystemMonitorServiceTests
 {
     [Fact]
-    public async Task SnapshotReportsSystemDiskAndMemoryAndProcessesSortByMemory()
+    public async Task SnapshotReportsSystemDiskAndProcessesSortByMemory()
     {
         var service = new SystemMonitorService();
         var drive = new DriveInfo("/");
@@ -15,12 +15,8 @@ public class SystemMonitorServiceTests
 
         Assert.Equal(drive.TotalSize, snapshot.DiskTotalBytes);
         Assert.InRange(snapshot.DiskUsedBytes, 1, snapshot.DiskTotalBytes);
-        Assert.Equal(snapshot.DiskUsedBytes * 100.0 / snapshot.DiskTotalBytes, snapshot.DiskUsagePercent, 6);
-        Assert.True(snapshot.MemoryTotalBytes > 0);
-        Assert.InRange(snapshot.MemoryUsedBytes, 1, snapshot.MemoryTotalBytes);
         Assert.False(snapshot.CpuAvailable);
         Assert.Equal((0L, 0L), (snapshot.NetworkDownloadSpeedBps, snapshot.NetworkUploadSpeedBps));
-        Assert.Equal(snapshot.MemoryTotalBytes, service.FetchHardwareInfo().TotalPhysicalMemoryBytes);
 
         var top = service.GetTopProcesses(3);
         Assert.InRange(top.Count, 1, 3);

@@ -8,7 +8,7 @@ using Microsoft.Win32;
 namespace AIFileAssistant.Core.Services;
 
 /// <summary>
-/// 实时资源监控：CPU（kernel32 GetSystemTimes 两次采样之差，仅 Windows）、物理内存、系统盘、网速与进程列表。
+/// 实时资源监控：CPU（kernel32 GetSystemTimes 两次采样之差，仅 Windows）、物理内存（仅 Windows）、系统盘、网速与进程列表。
 /// 每个实例记住上一次采样，用来算 CPU、网速与进程 CPU 占用。
 /// </summary>
 public sealed class SystemMonitorService
@@ -123,27 +123,12 @@ public sealed class SystemMonitorService
         }
     }
 
-    /// <summary>物理内存总量与可用量：Windows 用 GlobalMemoryStatusEx，其他系统读 /proc/meminfo；读不到时为 0。</summary>
+    /// <summary>物理内存总量与可用量（GlobalMemoryStatusEx，仅 Windows）；读不到时为 0。</summary>
     private static (long Total, long Available) ReadMemory()
     {
-        if (OperatingSystem.IsWindows())
-        {
-            var status = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() };
-            return GlobalMemoryStatusEx(ref status) ? ((long)status.TotalPhys, (long)status.AvailPhys) : (0, 0);
-        }
-
-        try
-        {
-            var fields = File.ReadLines("/proc/meminfo")
-                .Select(l => l.Split(':', 2))
-                .Where(p => p.Length == 2)
-                .ToDictionary(p => p[0], p => long.Parse(p[1].Trim().Split(' ')[0]) * 1024);
-            return (fields["MemTotal"], fields["MemAvailable"]);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or KeyNotFoundException or FormatException)
-        {
-            return (0, 0);
-        }
+        if (!OperatingSystem.IsWindows()) return (0, 0);
+        var status = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() };
+        return GlobalMemoryStatusEx(ref status) ? ((long)status.TotalPhys, (long)status.AvailPhys) : (0, 0);
     }
 
     [SupportedOSPlatform("windows")]
