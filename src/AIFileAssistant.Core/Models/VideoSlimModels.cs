@@ -25,8 +25,8 @@ public sealed record VideoSlimOptions
     public bool RemoveAudio { get; init; }
 }
 
-/// <summary>档位的编码参数；MaxHeight 为 0 表示不缩小画面。</summary>
-public sealed record VideoSlimProfile(string Title, int H264Crf, int H265Crf, string Preset, int MaxHeight, int AudioKbps);
+/// <summary>档位的编码参数；MaxShortSide 为 0 表示不缩小画面，否则画面短边不超过它。</summary>
+public sealed record VideoSlimProfile(string Title, int H264Crf, int H265Crf, string Preset, int MaxShortSide, int AudioKbps);
 
 public sealed record VideoSlimResult(
     string InputPath,

@@ -56,7 +56,7 @@ public sealed class VideoSlimmingService
         var profile = GetProfile(options.Tier);
         var h265 = options.Codec == VideoSlimCodec.H265;
         var crf = options.CrfOverride ?? (h265 ? profile.H265Crf : profile.H264Crf);
-        string Even(string side) => profile.MaxHeight > 0 ? $"trunc(min({profile.MaxHeight},{side})/2)*2" : $"trunc({side}/2)*2";
+        string Even(string side) => profile.MaxShortSide > 0 ? $"trunc(min({profile.MaxShortSide},{side})/2)*2" : $"trunc({side}/2)*2";
         List<string> args =
         [
             "-i", input,
