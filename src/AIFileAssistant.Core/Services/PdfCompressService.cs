@@ -1,7 +1,7 @@
+using AIFileAssistant.Core.Imaging;
 using AIFileAssistant.Core.Models;
 using PDFtoImage;
 using PdfSharp.Drawing;
-using SkiaSharp;
 
 namespace AIFileAssistant.Core.Services;
 
@@ -27,8 +27,7 @@ public static class PdfCompressService
                     double width = sizes[i].Width, height = sizes[i].Height;
                     var dpi = Math.Max(1, Math.Min(options.Dpi, (int)(options.MaxLongEdge * 72 / Math.Max(width, height))));
                     using var bitmap = Conversion.ToImage(pdf, i, options: new RenderOptions(Dpi: dpi));
-                    using var jpeg = bitmap.Encode(SKEncodedImageFormat.Jpeg, options.JpegQuality);
-                    using var image = XImage.FromStream(new MemoryStream(jpeg.ToArray()));
+                    using var image = XImage.FromStream(new MemoryStream(SkiaImage.Encode(bitmap, ImageTargetFormat.Jpeg, options.JpegQuality)));
                     var page = target.AddPage();
                     page.Width = XUnit.FromPoint(width);
                     page.Height = XUnit.FromPoint(height);
