@@ -7,11 +7,6 @@ namespace AIFileAssistant.Core.Services;
 /// </summary>
 public sealed class DiskScannerService
 {
-    private static readonly EnumerationOptions Options = new()
-    {
-        RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint
-    };
-
     /// <summary>不小于 minBytes 的文件，从大到小最多 maxResults 个；progress 报告已遍历的文件数。</summary>
     public Task<IReadOnlyList<LargeFileInfo>> ScanLargeFilesAsync(
         string root, long minBytes, int maxResults, IProgress<int>? progress = null, CancellationToken cancellationToken = default) =>
@@ -86,7 +81,7 @@ public sealed class DiskScannerService
 
     private static IEnumerable<FileInfo> Enumerate(string root, CancellationToken cancellationToken)
     {
-        foreach (var file in new DirectoryInfo(root).EnumerateFiles("*", Options))
+        foreach (var file in new DirectoryInfo(root).EnumerateFiles("*", SystemCommand.Recursive))
         {
             cancellationToken.ThrowIfCancellationRequested();
             yield return file;

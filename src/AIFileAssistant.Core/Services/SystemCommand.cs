@@ -5,7 +5,7 @@ using System.Text;
 
 namespace AIFileAssistant.Core.Services;
 
-/// <summary>系统工具共用的小件：拆分命令行、静默运行系统命令、统计目录大小。</summary>
+/// <summary>共用的小件：拆分命令行、静默运行系统命令、统计目录大小、递归列文件（不跟随链接，跳过读不了的目录）。</summary>
 internal static class SystemCommand
 {
     /// <summary>把注册表里的命令行拆成程序与参数：带引号取引号内，否则取到 .exe 为止，再否则取到第一个空格。</summary>
