@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using AIFileAssistant.App.Services.Integration;
 using AIFileAssistant.Core.Imaging;
 using AIFileAssistant.Core.Models;
 using AIFileAssistant.Core.Services;

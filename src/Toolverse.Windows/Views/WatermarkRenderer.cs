@@ -7,7 +7,7 @@ namespace AIFileAssistant.App.Views;
 
 internal static class WatermarkRenderer
 {
-    public static byte[] RenderPng(string text, int fontSize)
+    public static byte[] RenderPng(string text, int fontSize = 32)
     {
         fontSize = Math.Clamp(fontSize, 8, 256);
         var typeface = new Typeface(new FontFamily("Microsoft YaHei UI, Segoe UI"), FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal);

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace AIFileAssistant.App.Services;
 
 /// <summary>
