@@ -42,8 +42,9 @@ public partial class MainWindow : Window
         }
         else
         {
+            // 关闭过程中不能再次 Close，退出放到关闭事件之后
             e.Cancel = true;
-            app?.ExitApplication();
+            Dispatcher.BeginInvoke(() => app?.ExitApplication());
         }
     }
 
