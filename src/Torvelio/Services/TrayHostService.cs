@@ -60,7 +60,7 @@ public sealed class TrayService : IDisposable
     {
         Settings = settings;
         TraySettingsStore.Save(settings);
-        TraySettingsStore.SetStartupRegistered(settings.StartWithWindows);
+        TraySettingsStore.SetStartupRegistered(settings.StartWithWindows, settings.Enabled);
         Show(settings.Enabled);
     }
 

@@ -14,7 +14,7 @@ public sealed class TraySettings
 
 /// <summary>
 /// 托盘设置存为 %LOCALAPPDATA%/Toolverse/tray.json；
-/// 开机启动是 HKCU Run 下的一项，以 --tray 启动直接缩在托盘。
+/// 开机启动是 HKCU Run 下的一项，托盘图标开着时以 --tray 启动直接缩在托盘。
 /// </summary>
 public static class TraySettingsStore
 {
@@ -51,10 +51,11 @@ public static class TraySettingsStore
         return key?.GetValue(RunValueName) != null;
     }
 
-    public static void SetStartupRegistered(bool enabled)
+    /// <summary>托盘图标关闭时不带 --tray，否则启动后既无窗口也无图标。</summary>
+    public static void SetStartupRegistered(bool enabled, bool toTray)
     {
         using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath);
-        if (enabled) key.SetValue(RunValueName, $"\"{Environment.ProcessPath}\" --tray");
+        if (enabled) key.SetValue(RunValueName, $"\"{Environment.ProcessPath}\"" + (toTray ? " --tray" : ""));
         else key.DeleteValue(RunValueName, throwOnMissingValue: false);
     }
 }
