@@ -157,6 +157,8 @@ public partial class MainWindow : Window
 
     private void OnWindowDrop(object sender, DragEventArgs e)
     {
+        // 打开的工具自己接收拖入的文件；窗口只在没有打开工具时按类型选工具
+        if (ViewModel?.HasActiveTool == true) return;
         if (e.Data.GetDataPresent(DataFormats.FileDrop))
         {
             var paths = (string[])e.Data.GetData(DataFormats.FileDrop)!;
