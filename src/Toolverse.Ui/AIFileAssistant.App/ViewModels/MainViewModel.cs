@@ -165,7 +165,11 @@ public class MainViewModel : ViewModelBase
             }
         });
 
-        CloseActiveToolCommand = new RelayCommand(() => ActiveTool = null);
+        CloseActiveToolCommand = new RelayCommand(() =>
+        {
+            ActiveTool = null;
+            RefreshQuota();
+        });
         ToggleVipCommand = new RelayCommand(() =>
         {
             IsVip = !IsVip;
