@@ -36,4 +36,18 @@ public class JunkCleanerServiceTests
         Assert.True(File.Exists(nested));
         Assert.True(File.Exists(fresh));
     }
+
+    [Fact]
+    public void FreeableTotalCountsOnlyTheTickedItemsThatACleanFrees()
+    {
+        var summary = new JunkScanSummary(new[]
+        {
+            new JunkItem("a.tmp", "a.tmp", 100, JunkCategory.UserTemp, JunkSafetyLevel.Safe, true),
+            new JunkItem("b.dmp", "b.dmp", 40, JunkCategory.CrashDumps, JunkSafetyLevel.Review, false),
+        });
+
+        Assert.Equal(100, summary.TotalFreeableBytes);
+        Assert.Equal(100, summary.SafeToCleanBytes);
+        Assert.Equal(40, summary.ReviewNeededBytes);
+    }
 }

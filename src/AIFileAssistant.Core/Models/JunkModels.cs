@@ -31,9 +31,10 @@ public sealed record JunkItem(string Name, string Path, long SizeBytes, JunkCate
 
 public sealed record JunkScanSummary(IReadOnlyList<JunkItem> Items)
 {
-    public long TotalFreeableBytes => Items.Sum(i => i.SizeBytes);
+    /// <summary>清理会释放的空间：只算勾选的条目。</summary>
+    public long TotalFreeableBytes => Items.Where(i => i.IsSelected).Sum(i => i.SizeBytes);
 
     public long SafeToCleanBytes => Items.Where(i => i.SafetyLevel == JunkSafetyLevel.Safe).Sum(i => i.SizeBytes);
 
-    public long ReviewNeededBytes => TotalFreeableBytes - SafeToCleanBytes;
+    public long ReviewNeededBytes => Items.Where(i => i.SafetyLevel == JunkSafetyLevel.Review).Sum(i => i.SizeBytes);
 }
