@@ -68,6 +68,21 @@ public class PdfToolkitServiceTests : ImageTestBase
     }
 
     [Fact]
+    public void DrawsWatermarkUprightWhereRotatedPagesAreSeen()
+    {
+        var rotated = Out("rotated.pdf");
+        _service.Organize(MakePdf("doc.pdf", 400), [new(1, 90), new(1, 180), new(1, 270)], rotated);
+
+        Assert.True(_service.ApplyWatermark(rotated, Png(200, 100, SKColors.Red), PdfWatermarkLayout.TopLeft, 0.5, Out("marked.pdf")).Success);
+
+        foreach (var page in Render(Out("marked.pdf")))
+        {
+            Assert.Equal(SKColors.Red, page.GetPixel(200, 50));
+            Assert.Equal(SKColors.White, page.GetPixel(50, 180));
+        }
+    }
+
+    [Fact]
     public void SetsAndRemovesPassword()
     {
         var locked = Out("locked.pdf");

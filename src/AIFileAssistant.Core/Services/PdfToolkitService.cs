@@ -69,10 +69,15 @@ public sealed class PdfToolkitService
             foreach (var page in target.Pages)
             {
                 double pageWidth = page.Width.Point, pageHeight = page.Height.Point;
+                using var graphics = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
+                // 按旋转后看到的页面排版：坐标转到看到的方向，宽高随之互换。
+                graphics.TranslateTransform(pageWidth / 2, pageHeight / 2);
+                graphics.RotateTransform(-page.Rotate);
+                if (page.Rotate % 180 != 0) (pageWidth, pageHeight) = (pageHeight, pageWidth);
+                graphics.TranslateTransform(-pageWidth / 2, -pageHeight / 2);
                 var width = pageWidth * scale;
                 var height = width * image.PixelHeight / image.PixelWidth;
                 var margin = Math.Min(pageWidth, pageHeight) * 0.04;
-                using var graphics = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
                 switch (layout)
                 {
                     case PdfWatermarkLayout.Single:
