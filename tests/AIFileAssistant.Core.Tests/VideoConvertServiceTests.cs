@@ -30,14 +30,15 @@ public class VideoConvertServiceTests : TempDirectoryTest
     }
 
     [Theory]
-    [InlineData("none.mp4", 0, "找不到输入文件")]
-    [InlineData("clip.mp4", 5, "没有生成任何内容")]
-    public async Task MissingInputOrStartPastTheEndFailsWithMessage(string input, double start, string message)
+    [InlineData("none.mp4", 0, VideoConvertTarget.Gif, "找不到输入文件")]
+    [InlineData("clip.mp4", 5, VideoConvertTarget.Gif, "没有生成任何内容")]
+    [InlineData("clip.mp4", 5, VideoConvertTarget.Mp3, "没有生成任何内容")]
+    public async Task MissingInputOrStartPastTheEndFailsWithMessage(string input, double start, VideoConvertTarget target, string message)
     {
         TestVideo.Make(Dir);
-        var output = Path.Combine(Dir, "out.gif");
+        var output = Path.Combine(Dir, "out." + target.ToString().ToLowerInvariant());
         var result = await new VideoConvertService().ConvertAsync(
-            Path.Combine(Dir, input), output, new VideoConvertOptions(VideoConvertTarget.Gif, start, 0, 12, 480, 192));
+            Path.Combine(Dir, input), output, new VideoConvertOptions(target, start, 0, 12, 480, 192));
 
         Assert.False(result.Success);
         Assert.StartsWith(message, result.Error);
