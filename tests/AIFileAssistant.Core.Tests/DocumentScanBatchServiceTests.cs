@@ -112,6 +112,18 @@ public class DocumentScanBatchServiceTests : TempDirectoryTest
     }
 
     [Fact]
+    public void SemiTransparentPixelsKeepTheirColour()
+    {
+        var input = Save("clear.png", 60, 50, canvas => canvas.Clear(new SKColor(200, 200, 200, 128)));
+
+        var result = Assert.Single(_service.RunBatch([input], Dir, DocumentFilterMode.None));
+
+        using var source = SKBitmap.Decode(input);
+        using var output = SKBitmap.Decode(result.OutputPath);
+        Assert.Equal(source.Pixels, output.Pixels);
+    }
+
+    [Fact]
     public void CancelledBatchWritesAndReportsNothing()
     {
         var inputs = Enumerable.Range(0, 3).Select(i => Save($"page{i}.png", 60, 50, canvas => canvas.Clear(SKColors.Gray))).ToList();

@@ -21,20 +21,22 @@ public static class SkiaImage
         return IsTransposed(codec.EncodedOrigin) ? (height, width) : (width, height);
     }
 
-    internal static SKBitmap Create(int width, int height) =>
-        new(new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Premul));
+    internal static SKBitmap Create(int width, int height, SKAlphaType alphaType = SKAlphaType.Premul) =>
+        new(new SKImageInfo(width, height, SKColorType.Rgba8888, alphaType));
 
-    internal static SKBitmap Load(string path)
+    internal static SKBitmap Load(string path) => Load(path, SKAlphaType.Premul);
+
+    internal static SKBitmap Load(string path, SKAlphaType alphaType)
     {
-        var (bitmap, origin) = Decode(path);
+        var (bitmap, origin) = Decode(path, alphaType);
         return Orient(bitmap, origin);
     }
 
     /// <summary>未转正的原始帧与它的拍摄方向。</summary>
-    private static (SKBitmap Bitmap, SKEncodedOrigin Origin) Decode(string path)
+    private static (SKBitmap Bitmap, SKEncodedOrigin Origin) Decode(string path, SKAlphaType alphaType = SKAlphaType.Premul)
     {
         using var codec = OpenCodec(path) ?? throw Unreadable(path);
-        return (SKBitmap.Decode(codec, new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Rgba8888, SKAlphaType.Premul))
+        return (SKBitmap.Decode(codec, new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Rgba8888, alphaType))
             ?? throw Unreadable(path), codec.EncodedOrigin);
     }
 
@@ -179,7 +181,7 @@ public static class SkiaImage
             _ => new SKMatrix(0, 1, 0, -1, 0, w, 0, 0, 1)
         };
         var transposed = IsTransposed(origin);
-        var result = Create(transposed ? source.Height : source.Width, transposed ? source.Width : source.Height);
+        var result = Create(transposed ? source.Height : source.Width, transposed ? source.Width : source.Height, source.AlphaType);
         using (var canvas = new SKCanvas(result))
         {
             canvas.SetMatrix(in matrix);

@@ -75,7 +75,7 @@ public sealed class DocumentScanBatchService
     {
         try
         {
-            using var bitmap = SkiaImage.Load(path);
+            using var bitmap = SkiaImage.Load(path, SKAlphaType.Unpremul);
             return new RgbaImage(bitmap.Width, bitmap.Height, bitmap.Bytes);
         }
         catch (InvalidDataException)
