@@ -30,7 +30,7 @@ public sealed record ToolDefinition(
     {
         new("pdf-merge-split", "PDF 合并拆分", "多份 PDF 合成一册，或按页码范围拆成多份", ToolCategory.Documents),
         new("pdf-page-organizer", "PDF 页面整理", "调整页序、旋转、删除或复制页面", ToolCategory.Documents),
-        new("pdf-signature-watermark", "PDF 签名与水印", "在每页盖上文字水印或签名图片", ToolCategory.Documents),
+        new("pdf-signature-watermark", "PDF 签名与水印", "在每页盖上文字水印", ToolCategory.Documents),
         new("pdf-password", "PDF 密码", "给 PDF 加打开密码，或移除已知密码", ToolCategory.Documents),
         new("pdf-compress", "PDF 压缩", "按页重新渲染压缩，扫描件体积大幅变小", ToolCategory.Documents),
         new("scan-correct", "文档扫描纠偏", "拍歪的文档照片自动找边、拉正并增强", ToolCategory.Documents),
