@@ -27,7 +27,7 @@ public static class BarcodeService
         {
             throw new ArgumentException(kind == BarcodeKind.QrCode
                 ? "内容太长，无法生成二维码。"
-                : "条形码（Code 128）只能包含英文字母、数字和常用符号，且不超过 80 个字符。", ex);
+                : "条形码（Code 128）只能包含英文字母、数字和常用符号。", ex);
         }
 
         // 一维码只有一行模块，纵向拉成固定高度的竖条。
