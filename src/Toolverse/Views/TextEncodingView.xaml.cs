@@ -149,12 +149,19 @@ public partial class TextEncodingView : UserControl
         var success = 0;
         var failed = 0;
         var errors = new List<string>();
+        var takenNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var row in _rows)
         {
             try
             {
-                var targetName = Path.GetFileNameWithoutExtension(row.FileName) + ".utf8" + Path.GetExtension(row.FileName);
+                var stem = Path.GetFileNameWithoutExtension(row.FileName) + ".utf8";
+                var targetName = stem + Path.GetExtension(row.FileName);
+                for (var i = 2; !takenNames.Add(targetName); i++)
+                {
+                    targetName = $"{stem} ({i}){Path.GetExtension(row.FileName)}";
+                }
+
                 var targetPath = Path.Combine(outputDir, targetName);
                 await _service.ConvertToUtf8Async(row.FilePath, targetPath, null, ChkBom.IsChecked == true);
                 success++;
