@@ -144,7 +144,16 @@ public partial class TextEncodingView : UserControl
         }
 
         var outputDir = OutputDirectory;
-        Directory.CreateDirectory(outputDir);
+        try
+        {
+            Directory.CreateDirectory(outputDir);
+        }
+        catch (Exception ex)
+        {
+            QuotaGuard.Release(reservation);
+            TxtStatus.Text = "无法创建输出目录：" + ex.Message;
+            return;
+        }
 
         var success = 0;
         var failed = 0;
