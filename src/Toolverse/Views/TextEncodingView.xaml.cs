@@ -160,7 +160,7 @@ public partial class TextEncodingView : UserControl
         var errors = new List<string>();
         var takenNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        foreach (var row in _rows)
+        foreach (var row in _rows.ToList())
         {
             try
             {
