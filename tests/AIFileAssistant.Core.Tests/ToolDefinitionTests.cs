@@ -10,7 +10,7 @@ public class ToolDefinitionTests
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "AIFileAssistant.sln"))) dir = dir.Parent!;
-        var source = File.ReadAllText(Path.Combine(dir.FullName, "src", "Toolverse", "MainWindow.xaml.cs"));
+        var source = File.ReadAllText(Path.Combine(dir.FullName, "src", "AIFileAssistant.App", "MainWindow.xaml.cs"));
         var start = source.IndexOf("activeTool.Id switch", StringComparison.Ordinal);
         var block = source[start..source.IndexOf("_ =>", start, StringComparison.Ordinal)];
         return Regex.Matches(block, "\"([a-z0-9-]+)\"").Select(m => m.Groups[1].Value).ToHashSet();
