@@ -157,7 +157,7 @@ namespace AIFileAssistant.App.Views
             try
             {
                 var info = PdfToolkitService.Inspect(path, null);
-                for (var i = 1; i <= info.PageCount; i++) _pages.Add(new PageRow(i));
+                for (var i = 1; i <= info.PageCount; i++) _pages.Add(new PageRow(i) { Order = i });
                 GridPages.ItemsSource = null;
                 GridPages.ItemsSource = _pages;
                 GridPages.Visibility = Visibility.Visible;
@@ -223,6 +223,7 @@ namespace AIFileAssistant.App.Views
             {
                 PdfOperationResult primary = null;
                 IReadOnlyList<PdfOperationResult> batch = null;
+                string? summary = null;
                 switch (_toolId)
                 {
                     case "pdf-merge-split":
@@ -240,6 +241,8 @@ namespace AIFileAssistant.App.Views
                         if (string.IsNullOrEmpty(text))
                         {
                             QuotaGuard.Release(quota);
+                            Progress.IsIndeterminate = false;
+                            TxtStatus.Text = "请输入水印文字。";
                             MessageBox.Show("请输入水印文字。", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
                             return;
                         }
@@ -274,7 +277,7 @@ namespace AIFileAssistant.App.Views
                         primary = compressed.Success
                             ? PdfOperationResult.Ok(compressed.OutputPath, compressed.Pages)
                             : PdfOperationResult.Fail(compressed.Error);
-                        if (compressed.Success) TxtStatus.Text = $"压缩完成：{FormatBytes(compressed.InputBytes)} → {FormatBytes(compressed.OutputBytes)}（节省 {compressed.SavedRatio:P0}）";
+                        if (compressed.Success) summary = $"压缩完成：{FormatBytes(compressed.InputBytes)} → {FormatBytes(compressed.OutputBytes)}（节省 {compressed.SavedRatio:P0}）";
                         break;
                 }
 
@@ -287,7 +290,7 @@ namespace AIFileAssistant.App.Views
                 var pages = results.Where(r => r.Success).Sum(r => r.PageCount);
                 TxtStatus.Text = success == 0
                     ? "处理失败：" + (results.FirstOrDefault(r => !r.Success)?.Error ?? "未知错误")
-                    : $"完成：{success} 个文件，共 {pages} 页 → {OutputDir}";
+                    : summary ?? $"完成：{success} 个文件，共 {pages} 页 → {OutputDir}";
                 foreach (var row in _rows) row.StatusText = success > 0 ? "已处理" : "失败";
                 if (GridFiles.Visibility == Visibility.Visible) { GridFiles.ItemsSource = null; GridFiles.ItemsSource = _rows; }
                 _history.Record(tool.Id, tool.Title, _rows[0].FilePath, OutputDir, success > 0, $"{success} 个文件 / {pages} 页");

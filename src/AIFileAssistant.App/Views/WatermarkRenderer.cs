@@ -18,7 +18,7 @@ internal static class WatermarkRenderer
             typeface,
             fontSize,
             Brushes.White,
-            96);
+            1.0);
         var padding = (int)Math.Ceiling(fontSize * 0.35);
         var width = (int)Math.Ceiling(body.Width) + padding * 2;
         var height = (int)Math.Ceiling(body.Height) + padding * 2;
@@ -32,7 +32,7 @@ internal static class WatermarkRenderer
                 typeface,
                 fontSize,
                 new SolidColorBrush(Color.FromArgb(150, 0, 0, 0)),
-                96);
+                1.0);
             context.DrawText(shadow, new Point(padding + 2, padding + 2));
             context.DrawText(body, new Point(padding, padding));
         }
