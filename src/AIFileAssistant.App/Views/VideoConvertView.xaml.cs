@@ -243,8 +243,11 @@ public partial class VideoConvertView : UserControl
         return bytes < 1024 ? $"{bytes} B" : bytes < 1024 * 1024 ? $"{bytes / 1024.0:F1} KB" : $"{bytes / 1024.0 / 1024.0:F1} MB";
     }
 
-    private sealed class VideoRow
+    private sealed class VideoRow : System.ComponentModel.INotifyPropertyChanged
     {
+        private string _progressText = "待处理";
+        private string _statusText = "";
+
         public VideoRow(string path)
         {
             FilePath = path;
@@ -255,7 +258,8 @@ public partial class VideoConvertView : UserControl
         public string FilePath { get; }
         public string FileName { get; }
         public string SizeText { get; }
-        public string ProgressText { get; set; } = "待处理";
-        public string StatusText { get; set; } = "";
+        public string ProgressText { get => _progressText; set { _progressText = value; PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(ProgressText))); } }
+        public string StatusText { get => _statusText; set { _statusText = value; PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(StatusText))); } }
+        public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
     }
 }
