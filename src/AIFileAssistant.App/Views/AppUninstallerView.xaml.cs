@@ -77,6 +77,7 @@ public partial class AppUninstallerView : UserControl
             BtnUninstall.IsEnabled = false;
             return;
         }
+        if (row.Model != _selectedApp) { _residuals.Clear(); BtnCleanResidual.IsEnabled = false; }
         _selectedApp = row.Model;
         BtnUninstall.IsEnabled = true;
         TxtResidualHeader.Text = "残留扫描 · " + row.DisplayName;

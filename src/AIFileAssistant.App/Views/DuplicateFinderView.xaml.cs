@@ -135,6 +135,7 @@ public partial class DuplicateFinderView : UserControl
 
         int deleted = 0;
         long freed = 0;
+        var failure = "";
         foreach (var path in targets)
         {
             try
@@ -146,16 +147,18 @@ public partial class DuplicateFinderView : UserControl
             }
             catch (Exception ex)
             {
-                TxtStatus.Text = $"删除 {Path.GetFileName(path)} 失败：{ex.Message}";
+                TxtStatus.Text = failure = $"删除 {Path.GetFileName(path)} 失败：{ex.Message}";
             }
         }
         if (deleted > 0)
         {
-            _groups.Remove(group);
+            var remaining = group.Group.FilePaths.Where(File.Exists).ToList();
+            if (remaining.Count > 1) _groups[_groups.IndexOf(group)] = new DuplicateGroupRow(group.Group with { FilePaths = remaining });
+            else _groups.Remove(group);
             GridGroups.ItemsSource = null;
             GridGroups.ItemsSource = _groups;
             UpdatePurgeButton();
-            TxtStatus.Text = $"已移入回收站 {deleted} 个文件，释放 {FormatBytes(freed)}";
+            TxtStatus.Text = $"已移入回收站 {deleted} 个文件，释放 {FormatBytes(freed)}" + (failure == "" ? "" : "；" + failure);
             _history.Record("disk-duplicate-finder", "磁盘重复文件清理", targets[0], null, true,
                 $"删除 {deleted} 个 / {FormatBytes(freed)}");
         }

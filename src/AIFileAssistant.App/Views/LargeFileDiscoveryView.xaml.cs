@@ -138,6 +138,7 @@ public partial class LargeFileDiscoveryView : UserControl
         }
 
         int removedCount = 0;
+        var failure = "";
         var removed = new List<FileRow>();
         foreach (var row in selected)
         {
@@ -150,7 +151,7 @@ public partial class LargeFileDiscoveryView : UserControl
             }
             catch (Exception ex)
             {
-                TxtStatus.Text = $"删除 {row.FileName} 失败：{ex.Message}";
+                failure = $"；删除 {row.FileName} 失败：{ex.Message}";
             }
         }
 
@@ -161,7 +162,7 @@ public partial class LargeFileDiscoveryView : UserControl
 
         GridFiles.ItemsSource = null;
         GridFiles.ItemsSource = _rows;
-        TxtStatus.Text = $"已移入回收站 {removedCount} 个文件，释放 {FormatBytes(removed.Sum(r => r.SizeBytes))}";
+        TxtStatus.Text = $"已移入回收站 {removedCount} 个文件，释放 {FormatBytes(removed.Sum(r => r.SizeBytes))}{failure}";
     }
 
     private static string FormatBytes(long bytes)
