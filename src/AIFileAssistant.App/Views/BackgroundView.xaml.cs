@@ -79,7 +79,7 @@ public partial class BackgroundView : UserControl
     private string OutputDir =>
         string.IsNullOrWhiteSpace(TxtOutputDir.Text)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-                "全能工具岛", "去背景")
+                "全能工具岛", _toolId == "background-replacement" ? "换背景" : "去背景")
             : TxtOutputDir.Text;
 
     private void OnDragOver(object sender, DragEventArgs e)

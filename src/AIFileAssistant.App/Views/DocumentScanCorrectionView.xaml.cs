@@ -205,7 +205,7 @@ public partial class DocumentScanCorrectionView : UserControl
                 QuotaGuard.Complete(reservation);
                 quotaCompleted = true;
             }
-            TxtStatus.Text = fallback > 0
+            TxtStatus.Text = fallback > 0 || success < inputs.Count
                 ? $"完成 {success} 张（其中 {fallback} 张未检到边框，已按全幅增强输出），失败 {failed} 张"
                 : $"全部完成：{success} 张已锁边矫正，输出于 {outputDir}";
             BtnOpenDir.IsEnabled = _lastOutputDir != null;

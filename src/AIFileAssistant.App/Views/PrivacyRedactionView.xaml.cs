@@ -275,15 +275,16 @@ public partial class PrivacyRedactionView : UserControl
 
         TxtStatus.Text = IsEraseMode ? "正在做扩散修复…" : "正在导出打码副本…";
 
+        var regions = _regions.ToList();
         ImageProcessResult[] results;
         if (IsEraseMode)
         {
-            var single = await _eraseService.EraseAsync(_currentPath, _regions, output, intensity);
+            var single = await _eraseService.EraseAsync(_currentPath, regions, output, intensity);
             results = [single];
         }
         else
         {
-            results = (await _service.ApplyAsync([_currentPath], _regions, style, intensity, output)).ToArray();
+            results = (await _service.ApplyAsync([_currentPath], regions, style, intensity, output)).ToArray();
         }
 
         var result = results.FirstOrDefault();
@@ -292,7 +293,7 @@ public partial class PrivacyRedactionView : UserControl
         {
             QuotaGuard.Complete(reservation);
             TxtStatus.Text = "已导出：" + result.OutputPath;
-            _history.Record(tool.Id, tool.Title, _currentPath, result.OutputPath, true, $"{_regions.Count} 个区域 · {(IsEraseMode ? "扩散修复" : style.ToString())}");
+            _history.Record(tool.Id, tool.Title, _currentPath, result.OutputPath, true, $"{regions.Count} 个区域 · {(IsEraseMode ? "扩散修复" : style.ToString())}");
         }
         else
         {

@@ -179,7 +179,16 @@ public partial class TextDiffView : UserControl
             return;
         }
 
-        Clipboard.SetText(sb.ToString());
+        try
+        {
+            Clipboard.SetText(sb.ToString());
+        }
+        catch (System.Runtime.InteropServices.ExternalException ex)
+        {
+            QuotaGuard.Release(reservation);
+            TxtStatus.Text = "复制失败：" + ex.Message;
+            return;
+        }
         QuotaGuard.Complete(reservation);
         _history.Record("text-diff", "文本差异比对", "（粘贴内容）", null, true, $"{sb.ToString().TrimEnd('\r', '\n').Split('\n').Length} 行差异");
         TxtStatus.Text = "差异已复制到剪贴板";
